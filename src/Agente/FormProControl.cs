@@ -43,7 +43,7 @@ public class FormProControl : UserControl
 
     private readonly ApiClient _api = new(ApiBaseUrl);
     private readonly rentaTra.Services.NFeServiceLote _nfeService = new();
-    private readonly rentaTra.Services.NFSeService _nfseService = new(logHabilitado: false);
+    private readonly rentaTra.Services.NFSeService _nfseService = new();
     private readonly NFeManifestacaoService _manifestacaoService = new();
     private readonly string _maquinaIdentificador = MaquinaIdProvider.ObterOuCriar();
     private readonly ConfiguracaoAgente _config = ConfiguracaoAgente.CarregarOuPadrao();

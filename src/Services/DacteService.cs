@@ -440,7 +440,7 @@ public static class DacteService
             CampoBox(r, "TIPO DO SERVIÇO", m.TipoServico, 2, borda: true);
             CampoBox(r, "TOMADOR DO SERVIÇO", m.Tomador, 2, borda: true);
             CampoBox(r, "CFOP", m.Cfop, 1, borda: true);
-            CampoBox(r, "NATUREZA DA OPERAÇÃO", m.NaturezaOperacao, 3);
+            CampoBox(r, "NATUREZA DA OPERAÇÃO", m.NaturezaOperacao, 3, borda: false);
         });
     }
 

@@ -47,7 +47,7 @@ done
 mkdir -p "$dados"
 if [ -d "$aqui/Servidores/dados-exemplo" ]; then
   for f in "$aqui/Servidores/dados-exemplo"/*; do
-    [ -e "$f" ] && [ ! -e "$dados/$(basename "$f")" ] && cp -r "$f" "$dados/"
+    if [ -e "$f" ] && [ ! -e "$dados/$(basename "$f")" ]; then cp -r "$f" "$dados/"; fi
   done
 fi
 
@@ -69,6 +69,11 @@ setsid nohup dotnet "$aqui/Servidores/bin/Release/net10.0/Servidores.dll" "$cert
 for _ in $(seq 1 60); do
   if responde; then
     echo "Servidores iniciados em 127.0.0.1:443 (log: $log)."
+    # O HttpClient do Mono precisa confiar na AC local.
+    if command -v csharp >/dev/null && [ "$(csharp -r:System.Net.Http.dll -e 'try { new System.Net.Http.HttpClient()
+        .GetAsync("https://adn.nfse.gov.br/contribuintes/DFe/0").Wait(); print("ok"); } catch { print("falha"); }' 2>&1)" != ok ]; then
+      echo "Aviso: o Mono não confia na AC local ($destino); rode cert-sync." >&2
+    fi
     exit 0
   fi
   sleep 1

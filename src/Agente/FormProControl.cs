@@ -515,9 +515,9 @@ public class FormProControl : UserControl
         // Extends the end to the last second of that day. Example: ate 10/03 00:00 becomes 10/03
         // 23:59:59, so a one-day range covers the whole day.
         var linhas = LogArquivoService.Ler(de, ate.AddDays(1).AddSeconds(-1));
-        _lstLog.Text = linhas.Count == 0
+        _lstLog.Text = (linhas.Count == 0
             ? "(sem atividade registrada nesse intervalo)"
-            : string.Join("\r\n", linhas.Select(l => $"[{l.Quando:dd/MM HH:mm:ss}] {l.Texto}"));
+            : string.Join("\r\n", linhas.Select(l => $"[{l.Quando:dd/MM HH:mm:ss}] {l.Texto}"))) + "\r\n";
         _lstLog.SelectionStart = _lstLog.Text.Length;
         _lstLog.ScrollToCaret();
     }

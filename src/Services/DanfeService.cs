@@ -279,7 +279,7 @@ public static class DanfeService
                 if (m.Chave!.Length == 44)
                     c.Item().PaddingVertical(3).Height(30).Svg(Code128C.Svg(m.Chave)).FitWidth();
                 c.Item().Text("CHAVE DE ACESSO").FontSize(5.5f).FontColor(CorTextoClaro);
-                c.Item().Text(ChaveFormatada(m.Chave)).FontSize(7).FontFamily("Consolas");
+                c.Item().Text(ChaveFormatada(m.Chave)).FontSize(6).FontFamily("Consolas");
                 c.Item().PaddingTop(3).Text("Consulta de autenticidade no portal nacional da NF-e www.nfe.fazenda.gov.br/portal ou no site da Sefaz Autorizadora")
                     .FontSize(5).FontColor(CorTextoClaro);
             });

@@ -354,6 +354,7 @@ namespace QuestPDF.Elements
 
         public override void Desenhar(Contexto c, float x, float y, float l, float a)
         {
+            if (c.PaginaEm is { } pagina) c.Pagina = pagina(y);
             foreach (var linha in Quebrar(c, l))
             {
                 var dx = (l - linha.LTexto) * Alinhamento / 2;
@@ -458,6 +459,8 @@ namespace QuestPDF.Elements
 
         public TextStyle EstiloPagina = TextStyle.Default;
         public int Pagina = 1, TotalPaginas = 1;
+        /// <summary>While the body is laid out the second time: the page a height of the strip falls on.</summary>
+        public Func<float, int>? PaginaEm;
         public List<Operacao> Operacoes = new();
         public readonly List<Quebra> Quebras = new();
         public readonly List<Caixa> Caixas = new();

@@ -16,6 +16,7 @@ namespace QuestPDF.Elements
         static bool fontesProntas;
 
         sealed record Fatia(float Inicio, float Fim, Repeticao? Repetir);
+        sealed record Plano(Fluent.PageDescriptor P, Contexto C, float Cab, float Rod, List<Fatia> Fatias);
 
         public static void Gerar(DocumentoEl doc, Stream destino)
         {
@@ -28,20 +29,22 @@ namespace QuestPDF.Elements
 
             // First the whole content is laid out on one long strip per page set; then the strip is
             // cut at the break points, so the total page count is known before any page is drawn.
-            var planos = new List<(Fluent.PageDescriptor P, Contexto C, float Cab, float Rod, List<Fatia> Fatias)>();
-            foreach (var p in doc.Paginas)
+            var planos = doc.Paginas.Select(p => Planejar(p, 1, null)).ToList();
+            // Page numbers in the body were laid out as page 1 of 1: with more pages the body is laid
+            // out again, knowing the total and, from the first cut, the page each height falls on.
+            var total = planos.Sum(x => x.Fatias.Count);
+            if (total > 1)
             {
-                var c = new Contexto { EstiloPagina = p.Estilo };
-                var l = p.Largura - 2 * p.Margem;
-                var cab = p.Cabecalho.Medir(c, l, p.Altura).A;
-                var rod = p.Rodape.Medir(c, l, p.Altura).A;
-                var area = p.Altura - 2 * p.Margem - cab - rod;
-                var alt = p.Conteudo.Medir(c, l, area).A;
-                p.Conteudo.Desenhar(c, 0, 0, l, alt);
-                planos.Add((p, c, cab, rod, Fatiar(c.Quebras, alt, area)));
+                var antes = 0;
+                planos = planos.Select(x =>
+                {
+                    var (fatias, primeira) = (x.Fatias, antes);
+                    antes += fatias.Count;
+                    return Planejar(x.P, total, y => primeira + fatias.Count(f => f.Inicio <= y + 0.5f));
+                }).ToList();
+                total = planos.Sum(x => x.Fatias.Count);
             }
 
-            var total = planos.Sum(x => x.Fatias.Count);
             using var pdf = new PdfDocument();
             var n = 0;
             foreach (var (p, c, cab, rod, fatias) in planos)
@@ -62,13 +65,15 @@ namespace QuestPDF.Elements
                     var rh = f.Repetir?.Altura ?? 0;
                     var desloc = topo + rh - f.Inicio;
                     var fimPag = topo + rh + (f.Fim - f.Inicio) + 1;
-                    // Boxes that go on from the page before (border sides, backgrounds) also run beside
-                    // the repeated table header.
-                    var atravessam = new HashSet<Operacao>(c.Operacoes.Where(o => o.Topo < f.Inicio - 0.5f && o.Base > f.Inicio + 0.5f));
-                    Desenhar(g, atravessam, p.Margem, desloc, topo, fimPag);
-                    if (f.Repetir is { } r) Desenhar(g, r.Operacoes, p.Margem, topo - r.Topo, topo - 1, topo + rh + 0.5f);
-                    Desenhar(g, c.Operacoes.Where(o => !atravessam.Contains(o) && o.Base >= f.Inicio - 1 && o.Topo <= f.Fim + 1),
-                        p.Margem, desloc, topo + rh - 1, fimPag);
+                    // In recorded order, so borders that go on from the page before (run beside the
+                    // repeated table header too) stay above the rows and backgrounds they frame.
+                    var repetidas = new HashSet<Operacao>(f.Repetir?.Operacoes ?? new());
+                    foreach (var o in c.Operacoes)
+                    {
+                        if (repetidas.Contains(o)) Desenhar(g, new[] { o }, p.Margem, topo - f.Repetir!.Topo, topo - 1, topo + rh + 0.5f);
+                        else if (o.Topo < f.Inicio - 0.5f && o.Base > f.Inicio + 0.5f) Desenhar(g, new[] { o }, p.Margem, desloc, topo, fimPag);
+                        else if (o.Base >= f.Inicio - 1 && o.Topo <= f.Fim + 1) Desenhar(g, new[] { o }, p.Margem, desloc, topo + rh - 1, fimPag);
+                    }
                     foreach (var k in c.Caixas)
                     {
                         if (k.Topo > 0 && k.Y < f.Inicio - 0.5f && k.Y + k.A > f.Inicio + 0.5f)
@@ -79,6 +84,19 @@ namespace QuestPDF.Elements
                 }
             }
             pdf.Save(destino, false);
+        }
+
+        static Plano Planejar(Fluent.PageDescriptor p, int total, Func<float, int>? paginaEm)
+        {
+            var c = new Contexto { EstiloPagina = p.Estilo, TotalPaginas = total, PaginaEm = paginaEm };
+            var l = p.Largura - 2 * p.Margem;
+            var cab = p.Cabecalho.Medir(c, l, p.Altura).A;
+            var rod = p.Rodape.Medir(c, l, p.Altura).A;
+            var area = p.Altura - 2 * p.Margem - cab - rod;
+            var alt = p.Conteudo.Medir(c, l, area).A;
+            p.Conteudo.Desenhar(c, 0, 0, l, alt);
+            c.PaginaEm = null;
+            return new Plano(p, c, cab, rod, Fatiar(c.Quebras, alt, area));
         }
 
         /// <summary>Each page ends at the last break point that fits; content without one is cut at the page end.</summary>

@@ -1,6 +1,6 @@
-// Stand-in for Google's sign-in (accounts.google.com, oauth2.googleapis.com) and Drive v3 (www.googleapis.com).
-// Sign-in is approved at once; tokens are kept in pastaDados/google/tokens.json; Drive items are kept
-// under pastaDados/drive/ as a tree that mirrors the folders, each item with a "<name>.meta.json" beside it.
+// Substituto do login do Google (accounts.google.com, oauth2.googleapis.com) e do Drive v3 (www.googleapis.com).
+// O login é aprovado na hora; os tokens ficam em pastaDados/google/tokens.json; os itens do Drive ficam em
+// pastaDados/drive/ numa árvore que espelha as pastas, cada item com um "<nome>.meta.json" ao lado.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -24,7 +24,7 @@ public static class GoogleStandIn
         Directory.CreateDirectory(pastaDrive);
         Directory.CreateDirectory(Path.GetDirectoryName(arquivoTokens)!);
 
-        // Sign-in: approved at once, back to the app's loopback address with a one-time code.
+        // Login aprovado na hora: volta ao endereço de loopback do programa com um código de uso único.
         app.MapGet("/o/oauth2/v2/auth", (HttpRequest req) =>
         {
             string? P(string n) => req.Query[n].FirstOrDefault();
@@ -77,7 +77,7 @@ public static class GoogleStandIn
             }
         }).RequireHost("oauth2.googleapis.com");
 
-        // Drive v3: every call needs a live access token issued above.
+        // Drive v3: toda chamada precisa de um token de acesso válido emitido acima.
         bool Autorizado(HttpRequest req)
         {
             var h = req.Headers.Authorization.ToString();
@@ -101,7 +101,7 @@ public static class GoogleStandIn
                         "parents" => PastaDe(pastaDrive, t.Valor) is { } p && Path.GetDirectoryName(i.Caminho) == p,
                         "trashed" => t.Valor == "false",
                         _ => (string?)i.Meta[t.Campo] == t.Valor
-                    }));
+                    })).OrderBy(i => (string?)i.Meta["createdTime"], StringComparer.Ordinal);
                 return Results.Json(new { kind = "drive#fileList", files = itens.Select(i => i.Meta).ToArray() });
             }
         }).RequireHost("www.googleapis.com");
@@ -132,8 +132,8 @@ public static class GoogleStandIn
         }).RequireHost("www.googleapis.com");
     }
 
-    // Folder or file under its parent ("root" when none). A name already taken there gets "~id" on disk,
-    // as Drive keeps both.
+    // Pasta ou arquivo dentro do pai ("root" se nenhum). Um nome já usado ali ganha "~id" no disco,
+    // pois o Drive guarda os dois.
     static IResult Criar(string pastaDrive, JsonObject meta, byte[]? dados)
     {
         var nome = (string?)meta["name"];
@@ -164,7 +164,7 @@ public static class GoogleStandIn
         id == "root" ? pastaDrive : Itens(pastaDrive).Where(i => (string?)i.Meta["id"] == id && Directory.Exists(i.Caminho))
             .Select(i => i.Caminho).FirstOrDefault();
 
-    // The q terms joined by "and": name/mimeType = '…', '…' in parents, trashed = true|false. Null if not understood.
+    // Termos do q unidos por "and": name/mimeType = '…', '…' in parents, trashed = true|false. Null se não entender.
     static List<(string Campo, string Valor)>? Consulta(string q)
     {
         const string texto = @"'((?:[^'\\]|\\.)*)'";

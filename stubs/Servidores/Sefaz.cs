@@ -134,7 +134,7 @@ public static class Sefaz
             ret.Add(new XElement(ns + "cStat", "215"), new XElement(ns + "xMotivo", "Rejeicao: Falha no schema XML"));
             return ret;
         }
-        if (!eventos.All(e => AssinaturaValida(doc, e)))
+        if (!eventos.All(AssinaturaValida))
         {
             ret.Add(new XElement(ns + "cStat", "297"), new XElement(ns + "xMotivo", "Rejeicao: Assinatura difere do calculado"));
             return ret;
@@ -179,10 +179,14 @@ public static class Sefaz
     }
 
     // A assinatura do evento deve cobrir o seu infEvento e conferir com o certificado do KeyInfo.
-    private static bool AssinaturaValida(XmlDocument doc, XmlElement evento)
+    // O evento é conferido sozinho, como foi assinado, sem os namespaces do envelope SOAP.
+    private static bool AssinaturaValida(XmlElement eventoNoLote)
     {
         try
         {
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.LoadXml(eventoNoLote.OuterXml);
+            var evento = doc.DocumentElement!;
             var assinatura = evento["Signature", SignedXml.XmlDsigNamespaceUrl];
             string? id = evento["infEvento", NsNFe]?.GetAttribute("Id");
             if (assinatura == null || string.IsNullOrEmpty(id)) return false;

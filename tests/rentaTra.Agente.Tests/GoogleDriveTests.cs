@@ -5,13 +5,15 @@ namespace rentaTra.Agente.Tests;
 // Contra o substituto do Google em execução (stubs/iniciar.sh); o navegador é stubs/navegador/xdg-open.
 public class GoogleDriveTests
 {
-    private const string Cnpj = "11222333000181";
+    // A company of its own each run, so the folders below it are this run's only.
+    private static readonly string Cnpj = (DateTime.UtcNow.Ticks % 100_000_000_000_000).ToString("D14");
     private static readonly string PastaDrive = Path.Combine(Path.GetTempPath(), "rentatra-servidores", "drive");
 
     public GoogleDriveTests()
     {
-        // The sign-in opens the browser stand-in: stubs/navegador goes first on PATH.
-        var pasta = new DirectoryInfo(Path.GetDirectoryName(typeof(GoogleDriveTests).Assembly.Location)!);
+        // The sign-in opens the browser stand-in: stubs/navegador goes first on PATH. The test
+        // assembly's own folder (xunit shadow-copies it, so not Assembly.Location) is inside the repo.
+        var pasta = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         while (!Directory.Exists(Path.Combine(pasta.FullName, "stubs", "navegador"))) pasta = pasta.Parent!;
         var navegador = Path.Combine(pasta.FullName, "stubs", "navegador");
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
@@ -43,7 +45,7 @@ public class GoogleDriveTests
         var evento = "EVT-" + Guid.NewGuid().ToString("N");
         await new GoogleDriveService().UploadXmlOrganizadoAsync(ArquivoLocal(evento, "<procEvento/>"), evento, Cnpj, "NFE", "EVENTOS");
         Assert.True(File.Exists(Path.Combine(PastaDrive, "rentaTra", Cnpj, "NFE", "EVENTOS", evento + ".xml")));
-        Assert.Single(Directory.GetDirectories(PastaDrive, "rentaTra*"));
+        Assert.Single(Directory.GetDirectories(Path.Combine(PastaDrive, "rentaTra"), Cnpj + "*"));
         Assert.Single(Directory.GetDirectories(Path.Combine(PastaDrive, "rentaTra", Cnpj), "NFE*"));
 
         drive.Desconectar();

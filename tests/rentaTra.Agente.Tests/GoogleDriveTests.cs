@@ -12,8 +12,8 @@ public class GoogleDriveTests
     public GoogleDriveTests()
     {
         // The sign-in opens the browser stand-in: stubs/navegador goes first on PATH. The test
-        // assembly's own folder (xunit shadow-copies it, so not Assembly.Location) is inside the repo.
-        var pasta = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        // assembly's own folder is inside the repo.
+        var pasta = new DirectoryInfo(Path.GetDirectoryName(typeof(GoogleDriveTests).Assembly.Location)!);
         while (!Directory.Exists(Path.Combine(pasta.FullName, "stubs", "navegador"))) pasta = pasta.Parent!;
         var navegador = Path.Combine(pasta.FullName, "stubs", "navegador");
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";

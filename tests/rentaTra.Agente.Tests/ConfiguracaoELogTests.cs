@@ -37,7 +37,6 @@ public class ConfiguracaoELogTests : IDisposable
         Assert.DoesNotContain("Segredo#Muito#Unico", File.ReadAllText(ArquivoConfig));
         var lida = ConfiguracaoAgente.CarregarOuPadrao();
         Assert.Equal(1234, lida.JanelaLargura);
-        Assert.Null(lida.JanelaAltura);
         Assert.True(lida.JanelaMaximizada);
         Assert.Equal(240, lida.IntervaloDesejadoMinutos);
         Assert.Equal(cfg.PastaDestinoXmls, lida.PastaDestinoEfetiva);

@@ -139,7 +139,10 @@ public class FormularioTests
         var principal = Campo<TableLayoutPanel>(pro, "_painelPrincipal");
         var empresas = Campo<ListView>(pro, "_lstEmpresas");
 
-        NaTela(() => { _janela.Controls.OfType<TabControl>().Single().SelectedIndex = 1; email.Text = "teste@rentatra.example"; senha.Text = "errada"; entrar.PerformClick(); return 0; });
+        // PerformClick só age num botão visível: a aba do Modo Pro vem à frente primeiro.
+        NaTela(() => _janela.Controls.OfType<TabControl>().Single().SelectedIndex = 1);
+        Esperar(() => NaTela(() => entrar.Visible && entrar.CanSelect));
+        NaTela(() => { email.Text = "teste@rentatra.example"; senha.Text = "errada"; entrar.PerformClick(); return 0; });
         Esperar(() => NaTela(() => erro.Text) == "E-mail ou senha inválidos.");
         Assert.False(NaTela(() => principal.Visible));
 

@@ -53,7 +53,7 @@ fi
 
 responde() {
   local c
-  c="$(curl -sk -o /dev/null -m 3 -w "%{http_code}" "https://adn.nfse.gov.br/contribuintes/DFe/0?cnpjConsulta=0" 2>/dev/null || true)"
+  c="$(curl -s -o /dev/null -m 3 -w "%{http_code}" "https://adn.nfse.gov.br/contribuintes/DFe/0?cnpjConsulta=0" 2>/dev/null || true)"
   # o ADN substituto recusa um CNPJ inválido com 400
   [ "$c" = "400" ]
 }
@@ -63,6 +63,8 @@ if responde; then
   echo "Servidores já respondem em 127.0.0.1:443."
   exit 0
 fi
+# um servidor ainda no ar com um certificado de outra AC não serve: sai antes do novo
+pkill -f "Servidores/bin/Release/net10.0/Servidores.dll" 2>/dev/null && sleep 1 || true
 dotnet build -c Release -nologo -v q "$aqui/Servidores/Servidores.csproj" >"$tmp/rentatra-servidores-build.log" 2>&1 \
   || { cat "$tmp/rentatra-servidores-build.log"; exit 1; }
 setsid nohup dotnet "$aqui/Servidores/bin/Release/net10.0/Servidores.dll" "$certs" >"$log" 2>&1 < /dev/null &

@@ -1,8 +1,16 @@
 namespace rentaTra.Agente.Tests;
 
-// O diálogo roda modal, como no programa; as ações do usuário vão no Shown.
+// O diálogo roda modal, como no programa, na thread de tela do Form1 (no Mono as continuações
+// assíncronas das janelas vão todas para uma só thread); as ações do usuário vão no Shown.
+[Collection("Agente")]
 public class DialogoInserirEmpresaTests
 {
+    private readonly Form1 _janela;
+
+    public DialogoInserirEmpresaTests(AgenteFixture fixture) => _janela = fixture.Janela;
+
+    private void NaTela(Action acao) => _janela.Invoke(acao);
+
     private static T Achar<T>(Form f, string nome) where T : Control => (T)f.Controls.Find(nome, true)[0];
 
     private static DialogResult Rodar(DialogoInserirEmpresa dialogo, Action acoes)
@@ -17,7 +25,7 @@ public class DialogoInserirEmpresaTests
     }
 
     [Fact]
-    public void CnpjCurtoMantemAbertoComMensagem_FormatadoConfirmaSoDigitos()
+    public void CnpjCurtoMantemAbertoComMensagem_FormatadoConfirmaSoDigitos() => NaTela(() =>
     {
         using var dialogo = new DialogoInserirEmpresa(null, null, true, true, true, false);
         var cnpj = Achar<TextBox>(dialogo, "txtCnpj");
@@ -39,13 +47,13 @@ public class DialogoInserirEmpresaTests
         Assert.Contains("CNPJ", mensagem);
         Assert.Equal(DialogResult.OK, resultado);
         Assert.Equal("12345678000199", dialogo.CnpjResultado);
-    }
+    });
 
     // Os dois conjuntos juntos pegam qualquer troca entre duas opções.
     [Theory]
     [InlineData(false, true, false, true)]
     [InlineData(true, true, false, false)]
-    public void EdicaoMantemCnpjFixoEDevolveCadaOpcaoNoSeuLugar(bool nfe, bool nfse, bool ciencia, bool cte)
+    public void EdicaoMantemCnpjFixoEDevolveCadaOpcaoNoSeuLugar(bool nfe, bool nfse, bool ciencia, bool cte) => NaTela(() =>
     {
         using var dialogo = new DialogoInserirEmpresa("12345678000199", "Empresa X", nfe, nfse, ciencia, cte);
         Assert.True(Achar<TextBox>(dialogo, "txtCnpj").ReadOnly);
@@ -57,5 +65,5 @@ public class DialogoInserirEmpresaTests
         Assert.Equal("Empresa X", dialogo.RazaoSocialResultado);
         Assert.Equal(new[] { nfe, nfse, ciencia, cte },
             new[] { dialogo.MonitorarNFeResultado, dialogo.MonitorarNFSeResultado, dialogo.ManifestarAutomaticaResultado, dialogo.MonitorarCTeResultado });
-    }
+    });
 }

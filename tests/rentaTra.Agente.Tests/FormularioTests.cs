@@ -141,9 +141,9 @@ public class FormularioTests
 
         // PerformClick só age num botão visível: a aba do Modo Pro vem à frente primeiro.
         NaTela(() => _janela.Controls.OfType<TabControl>().Single().SelectedIndex = 1);
-        Esperar(() => NaTela(() => entrar.Visible && entrar.CanSelect), 20, () => NaTela(() => $"DBG vis={entrar.Visible} en={entrar.Enabled} txt={entrar.Text} form={_janela.Enabled} erro={erro.Text} princ={principal.Visible}"));
+        Esperar(() => NaTela(() => entrar.Visible && entrar.CanSelect));
         NaTela(() => { email.Text = "teste@rentatra.example"; senha.Text = "errada"; entrar.PerformClick(); return 0; });
-        Esperar(() => NaTela(() => erro.Text) == "E-mail ou senha inválidos.", 20, () => NaTela(() => $"DBG2 vis={entrar.Visible} en={entrar.Enabled} txt={entrar.Text} form={_janela.Enabled} erro={erro.Text} princ={principal.Visible}"));
+        Esperar(() => NaTela(() => erro.Text) == "E-mail ou senha inválidos.");
         Assert.False(NaTela(() => principal.Visible));
 
         NaTela(() => { senha.Text = "Teste@123"; entrar.PerformClick(); return 0; });

@@ -3,6 +3,7 @@ using System.Xml.Linq;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using static rentaTra.Services.DacteService;
 
 namespace rentaTra.Services;
 
@@ -12,10 +13,6 @@ namespace rentaTra.Services;
 /// </summary>
 public static class CartaCorrecaoService
 {
-    private const string CorCinzaClaro = "#F0F0F0";
-    private const string CorTextoClaro = "#666666";
-    private const string CorBorda = "#999999";
-
     /// <summary>Nunca lança: XML inválido ou evento que não é CC-e devolve array vazio.</summary>
     public static byte[] GerarPdf(string xmlEvento)
     {
@@ -42,7 +39,7 @@ public static class CartaCorrecaoService
         var m = new CartaCorrecao();
         m.EhCte = V(inf, "chCTe") is not null;
         m.Chave = V(inf, "chNFe", "chCTe");
-        m.Autor = Documento(V(inf, "CNPJ", "CPF"));
+        m.Autor = DocumentoFormatado(V(inf, "CNPJ", "CPF"));
         m.DataEvento = DataHora(V(inf, "dhEvento"));
         m.Sequencia = V(inf, "nSeqEvento");
         m.Homologacao = V(inf, "tpAmb") == "2";
@@ -155,35 +152,6 @@ public static class CartaCorrecaoService
     private static void TituloBloco(ColumnDescriptor c, string titulo) =>
         c.Item().Background(CorCinzaClaro).BorderBottom(1).BorderColor(CorBorda).PaddingVertical(2).PaddingHorizontal(4)
             .Text(titulo).Bold().FontSize(6);
-
-    private static void CampoBox(RowDescriptor r, string rotulo, string? valor, uint peso, bool borda)
-    {
-        var item = r.RelativeItem(peso);
-        if (borda) item = item.BorderRight(1).BorderColor(CorBorda);
-        item.Padding(3).Column(c =>
-        {
-            c.Item().Text(rotulo).FontSize(5.5f).FontColor(CorTextoClaro);
-            c.Item().Text(string.IsNullOrWhiteSpace(valor) ? "-" : valor).FontSize(7.5f);
-        });
-    }
-
-    // Primeiro descendente com algum dos local-names, em qualquer namespace.
-    private static string? V(XElement? pai, params string[] nomes) =>
-        pai?.Descendants().FirstOrDefault(e => nomes.Contains(e.Name.LocalName))?.Value;
-
-    private static string? Documento(string? n) => n?.Length switch
-    {
-        11 => $"{n.Substring(0, 3)}.{n.Substring(3, 3)}.{n.Substring(6, 3)}-{n.Substring(9, 2)}",
-        14 => $"{n.Substring(0, 2)}.{n.Substring(2, 3)}.{n.Substring(5, 3)}/{n.Substring(8, 4)}-{n.Substring(12, 2)}",
-        _ => n,
-    };
-
-    private static string? ChaveFormatada(string? chave) =>
-        chave?.Length == 44 ? string.Join(" ", Enumerable.Range(0, 11).Select(i => chave.Substring(i * 4, 4))) : chave;
-
-    private static string? DataHora(string? texto) =>
-        DateTimeOffset.TryParse(texto, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
-            ? d.ToString("dd/MM/yyyy HH:mm:ss") : texto;
 
     private sealed class CartaCorrecao
     {

@@ -13,9 +13,9 @@ namespace rentaTra.Services;
 /// </summary>
 public static class DacteService
 {
-    private const string CorCinzaClaro = "#F0F0F0";
-    private const string CorTextoClaro = "#666666";
-    private const string CorBorda = "#999999";
+    internal const string CorCinzaClaro = "#F0F0F0";
+    internal const string CorTextoClaro = "#666666";
+    internal const string CorBorda = "#999999";
 
     /// <summary>
     /// Discards the reason, so an empty array is the only sign of failure.
@@ -661,7 +661,7 @@ public static class DacteService
     /// <summary>
     /// valor is printed as given, so callers pass "-" for missing values.
     /// </summary>
-    private static void Campo(RowDescriptor r, string rotulo, string valor, uint peso)
+    internal static void Campo(RowDescriptor r, string rotulo, string valor, uint peso)
     {
         r.RelativeItem(peso).Column(c =>
         {
@@ -674,7 +674,7 @@ public static class DacteService
     /// Blank values print "-". borda draws the right divider, so the last box in a row passes
     /// false. destaque enlarges and bolds the value.
     /// </summary>
-    private static void CampoBox(RowDescriptor r, string rotulo, string? valor, uint peso, bool borda, bool destaque = false)
+    internal static void CampoBox(RowDescriptor r, string rotulo, string? valor, uint peso, bool borda, bool destaque = false)
     {
         var item = r.RelativeItem(peso);
         if (borda) item = item.BorderRight(1).BorderColor(CorBorda);
@@ -728,25 +728,25 @@ public static class DacteService
     /// Codes are trimmed and matched exactly, so "1" does not match a key such as "01". Unknown
     /// codes print as the trimmed code. Blank input gives null, which the boxes print as "-".
     /// </summary>
-    private static string? Dominio(string? codigo, Dictionary<string, string> tabela)
+    internal static string? Dominio(string? codigo, Dictionary<string, string> tabela)
     {
         if (string.IsNullOrWhiteSpace(codigo)) return null;
         return tabela.TryGetValue(codigo.Trim(), out var descricao) ? descricao : codigo.Trim();
     }
 
     // Primeiro descendente com algum dos local-names, em qualquer namespace.
-    private static XElement? G(XDocument doc, params string[] nomes) =>
+    internal static XElement? G(XDocument doc, params string[] nomes) =>
         doc.Descendants().FirstOrDefault(e => nomes.Contains(e.Name.LocalName, StringComparer.OrdinalIgnoreCase));
 
     // Todos os descendentes com o local-name dado, em qualquer namespace.
-    private static IEnumerable<XElement> Todos(XDocument doc, string nome) =>
+    internal static IEnumerable<XElement> Todos(XDocument doc, string nome) =>
         doc.Descendants().Where(e => string.Equals(e.Name.LocalName, nome, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Descendants excludes pai itself. The match is the first element in document order with any
     /// of the names, and Value joins all text beneath it.
     /// </summary>
-    private static string? V(XElement? pai, params string[] nomes)
+    internal static string? V(XElement? pai, params string[] nomes)
     {
         if (pai is null) return null;
         // Primeiro descendente com algum dos local-names, em qualquer namespace.
@@ -757,7 +757,7 @@ public static class DacteService
     /// <summary>
     /// Varre todo o documento (descendentes netos inclusos) pelo local-name em qualquer namespace.
     /// </summary>
-    private static string? V(XDocument doc, params string[] nomes)
+    internal static string? V(XDocument doc, params string[] nomes)
     {
         // When there are several matches, for example more than one chCTe, the first in document
         // order is used.
@@ -765,7 +765,7 @@ public static class DacteService
         return el?.Value;
     }
 
-    private static string? Digitos(string? texto)
+    internal static string? Digitos(string? texto)
     {
         if (string.IsNullOrWhiteSpace(texto)) return null;
         return new string(texto.Where(char.IsDigit).ToArray());
@@ -790,7 +790,7 @@ public static class DacteService
         return partes.Count > 0 ? string.Join("  ", partes) : "-";
     }
 
-    private static string? DocumentoFormatado(string? doc)
+    internal static string? DocumentoFormatado(string? doc)
     {
         var n = Digitos(doc);
         if (string.IsNullOrWhiteSpace(n)) return null;
@@ -805,7 +805,7 @@ public static class DacteService
         };
     }
 
-    private static string? Cep(string? cep)
+    internal static string? Cep(string? cep)
     {
         var n = Digitos(cep);
         // Eight digits become 12345-678. Other lengths print as bare digits, and blank input gives
@@ -813,7 +813,7 @@ public static class DacteService
         return n?.Length == 8 ? n.Substring(0, 5) + "-" + n.Substring(5, 3) : n;
     }
 
-    private static string ChaveFormatada(string? chave)
+    internal static string ChaveFormatada(string? chave)
     {
         if (string.IsNullOrWhiteSpace(chave)) return "-";
         var n = Digitos(chave);
@@ -822,7 +822,7 @@ public static class DacteService
         return string.Join(" ", Enumerable.Range(0, 11).Select(i => n.Substring(i * 4, 4)));
     }
 
-    private static string? Moeda(string? valor)
+    internal static string? Moeda(string? valor)
     {
         if (string.IsNullOrWhiteSpace(valor)) return null;
         // Parsing is invariant, so the XML's dot decimal is read correctly, and output is pt-BR:
@@ -832,7 +832,7 @@ public static class DacteService
             : valor;
     }
 
-    private static string? Numero(string? valor, int casas)
+    internal static string? Numero(string? valor, int casas)
     {
         if (string.IsNullOrWhiteSpace(valor)) return null;
         // The same rule with a chosen number of places: qCarga "1500" with 4 places becomes
@@ -845,7 +845,7 @@ public static class DacteService
     private static string? Percentual(string? valor)
         => string.IsNullOrWhiteSpace(valor) ? null : valor + "%";
 
-    private static string? DataHora(string? texto)
+    internal static string? DataHora(string? texto)
     {
         if (string.IsNullOrWhiteSpace(texto)) return null;
         // The clock time is printed as written in the value's own offset, with no conversion to

@@ -3,6 +3,7 @@ using System.Xml.Linq;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using static rentaTra.Services.DacteService;
 
 namespace rentaTra.Services;
 
@@ -12,10 +13,6 @@ namespace rentaTra.Services;
 /// </summary>
 public static class DanfeService
 {
-    private const string CorCinzaClaro = "#F0F0F0";
-    private const string CorTextoClaro = "#666666";
-    private const string CorBorda = "#999999";
-
     /// <summary>
     /// Nunca lança: qualquer falha (XML mal formado, sem infNFe, sem chave) devolve array vazio.
     /// </summary>
@@ -448,28 +445,6 @@ public static class DanfeService
         c.Item().Background(CorCinzaClaro).BorderBottom(1).BorderColor(CorBorda).PaddingVertical(2).PaddingHorizontal(4)
             .Text(titulo).Bold().FontSize(6);
 
-    private static void Campo(RowDescriptor r, string rotulo, string valor, uint peso)
-    {
-        r.RelativeItem(peso).Column(c =>
-        {
-            c.Item().Text(rotulo).FontSize(5.5f).FontColor(CorTextoClaro);
-            c.Item().Text(valor).FontSize(7.5f);
-        });
-    }
-
-    /// <summary>Valor vazio sai "-"; borda desenha o divisor à direita (false na última caixa).</summary>
-    private static void CampoBox(RowDescriptor r, string rotulo, string? valor, uint peso, bool borda, bool destaque = false)
-    {
-        var item = r.RelativeItem(peso);
-        if (borda) item = item.BorderRight(1).BorderColor(CorBorda);
-        item.Padding(3).Column(c =>
-        {
-            c.Item().Text(rotulo).FontSize(5.5f).FontColor(CorTextoClaro);
-            var txt = c.Item().Text(string.IsNullOrWhiteSpace(valor) ? "-" : valor).FontSize(destaque ? 9 : 7);
-            if (destaque) txt.Bold();
-        });
-    }
-
     private static void CabecalhoTabela(TableDescriptor t, params string[] titulos)
     {
         t.Header(h =>
@@ -496,29 +471,8 @@ public static class DanfeService
     // Auxiliares
     // ------------------------------------------------------------------
 
-    private static string? Dominio(string? codigo, Dictionary<string, string> tabela)
-    {
-        if (string.IsNullOrWhiteSpace(codigo)) return null;
-        return tabela.TryGetValue(codigo!.Trim(), out var descricao) ? descricao : codigo.Trim();
-    }
-
-    private static XElement? G(XDocument doc, string nome) =>
-        doc.Descendants().FirstOrDefault(e => e.Name.LocalName == nome);
-
-    private static IEnumerable<XElement> Todos(XDocument doc, string nome) =>
-        doc.Descendants().Where(e => e.Name.LocalName == nome);
-
     private static XElement? Filho(XElement? pai, string nome) =>
         pai?.Elements().FirstOrDefault(e => e.Name.LocalName == nome);
-
-    // Primeiro descendente com algum dos local-names, em qualquer namespace.
-    private static string? V(XElement? pai, params string[] nomes) =>
-        pai?.Descendants().FirstOrDefault(e => nomes.Contains(e.Name.LocalName))?.Value;
-
-    private static string? V(XDocument doc, string nome) => G(doc, nome)?.Value;
-
-    private static string? Digitos(string? texto) =>
-        string.IsNullOrWhiteSpace(texto) ? null : new string(texto.Where(char.IsDigit).ToArray());
 
     private static string LinhaMunicipio(Pessoa p)
     {
@@ -529,24 +483,6 @@ public static class DanfeService
         return partes.Count > 0 ? string.Join("  ", partes) : "-";
     }
 
-    private static string? DocumentoFormatado(string? doc)
-    {
-        var n = Digitos(doc);
-        if (string.IsNullOrWhiteSpace(n)) return doc;
-        return n!.Length switch
-        {
-            11 => $"{n.Substring(0, 3)}.{n.Substring(3, 3)}.{n.Substring(6, 3)}-{n.Substring(9, 2)}",
-            14 => $"{n.Substring(0, 2)}.{n.Substring(2, 3)}.{n.Substring(5, 3)}/{n.Substring(8, 4)}-{n.Substring(12, 2)}",
-            _ => n,
-        };
-    }
-
-    private static string? Cep(string? cep)
-    {
-        var n = Digitos(cep);
-        return n?.Length == 8 ? n.Substring(0, 5) + "-" + n.Substring(5, 3) : n;
-    }
-
     /// <summary>nNF com 9 dígitos em grupos de três: 123 vira "000.000.123".</summary>
     private static string NumeroFormatado(string? numero)
     {
@@ -554,24 +490,6 @@ public static class DanfeService
         if (string.IsNullOrEmpty(n) || n!.Length > 9) return numero ?? "-";
         n = n.PadLeft(9, '0');
         return n.Substring(0, 3) + "." + n.Substring(3, 3) + "." + n.Substring(6, 3);
-    }
-
-    private static string ChaveFormatada(string? chave)
-    {
-        var n = Digitos(chave);
-        if (n?.Length != 44) return chave ?? "-";
-        return string.Join(" ", Enumerable.Range(0, 11).Select(i => n.Substring(i * 4, 4)));
-    }
-
-    private static string? Moeda(string? valor) => Numero(valor, 2);
-
-    // Leitura invariante (ponto do XML), saída pt-BR: "1234.5" com 2 casas vira "1.234,50".
-    private static string? Numero(string? valor, int casas)
-    {
-        if (string.IsNullOrWhiteSpace(valor)) return null;
-        return decimal.TryParse(valor, NumberStyles.Any, CultureInfo.InvariantCulture, out var d)
-            ? d.ToString("N" + casas, CultureInfo.GetCultureInfo("pt-BR"))
-            : valor;
     }
 
     // Hora como escrita no próprio fuso do XML, sem converter para a hora local.

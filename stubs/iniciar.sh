@@ -10,6 +10,7 @@ tmp="${TMPDIR:-/tmp}"
 tmp="${tmp%/}"
 dados="$tmp/rentatra-servidores"
 log="$tmp/rentatra-servidores.log"
+pid="$dados/servidores.pid"
 hosts=(www1.nfe.fazenda.gov.br www.nfe.fazenda.gov.br www1.cte.fazenda.gov.br adn.nfse.gov.br
        api.portalnotas.example accounts.google.com oauth2.googleapis.com www.googleapis.com)
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
@@ -63,11 +64,12 @@ if responde; then
   echo "Servidores já respondem em 127.0.0.1:443."
   exit 0
 fi
-# um servidor ainda no ar com um certificado de outra AC não serve: sai antes do novo
-pkill -f "Servidores/bin/Release/net10.0/Servidores.dll" 2>/dev/null && sleep 1 || true
+# um servidor ainda no ar com um certificado de outra AC não serve: o que este script subiu sai antes do novo
+if [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null; then sleep 1; fi
 dotnet build -c Release -nologo -v q "$aqui/Servidores/Servidores.csproj" >"$tmp/rentatra-servidores-build.log" 2>&1 \
   || { cat "$tmp/rentatra-servidores-build.log"; exit 1; }
 setsid nohup dotnet "$aqui/Servidores/bin/Release/net10.0/Servidores.dll" "$certs" >"$log" 2>&1 < /dev/null &
+echo $! > "$pid"
 for _ in $(seq 1 60); do
   if responde; then
     echo "Servidores iniciados em 127.0.0.1:443 (log: $log)."

@@ -149,10 +149,6 @@ public static class CartaCorrecaoService
         return ms.ToArray();
     }
 
-    private static void TituloBloco(ColumnDescriptor c, string titulo) =>
-        c.Item().Background(CorCinzaClaro).BorderBottom(1).BorderColor(CorBorda).PaddingVertical(2).PaddingHorizontal(4)
-            .Text(titulo).Bold().FontSize(6);
-
     private sealed class CartaCorrecao
     {
         public string? Chave, Autor, DataEvento, Sequencia, Protocolo, DataRegistro, Correcao, CondicaoUso;

@@ -654,7 +654,7 @@ public static class DacteService
             .FontSize(5.5f).FontColor(CorTextoClaro);
     }
 
-    private static void TituloBloco(ColumnDescriptor c, string titulo) =>
+    internal static void TituloBloco(ColumnDescriptor c, string titulo) =>
         c.Item().Background(CorCinzaClaro).BorderBottom(1).BorderColor(CorBorda).PaddingVertical(2).PaddingHorizontal(4)
             .Text(titulo).Bold().FontSize(6);
 

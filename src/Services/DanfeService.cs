@@ -441,10 +441,6 @@ public static class DanfeService
         });
     }
 
-    private static void TituloBloco(ColumnDescriptor c, string titulo) =>
-        c.Item().Background(CorCinzaClaro).BorderBottom(1).BorderColor(CorBorda).PaddingVertical(2).PaddingHorizontal(4)
-            .Text(titulo).Bold().FontSize(6);
-
     private static void CabecalhoTabela(TableDescriptor t, params string[] titulos)
     {
         t.Header(h =>

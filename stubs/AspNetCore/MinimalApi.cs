@@ -102,10 +102,6 @@ namespace Microsoft.AspNetCore.Builder
             switch (retorno)
             {
                 case IResult r: await r.ExecuteAsync(ctx); break;
-                case string s:
-                    ctx.Response.ContentType = "text/plain; charset=utf-8";
-                    await ctx.Response.WriteAsync(s);
-                    break;
                 case null: break;
                 default: await Results.Json(ctx, 200, retorno); break;
             }
@@ -115,27 +111,21 @@ namespace Microsoft.AspNetCore.Builder
         private static async Task<(bool, object?)> Vincular(HttpContext ctx, ParameterInfo p)
         {
             var tipo = p.ParameterType;
-            if (tipo == typeof(HttpContext)) return (true, ctx);
-
             var servico = ctx.RequestServices.GetService(tipo);
             if (servico != null) return (true, servico);
 
             var simples = Nullable.GetUnderlyingType(tipo) ?? tipo;
-            if (simples == typeof(string) || simples.IsPrimitive || simples.IsEnum || simples == typeof(decimal)
-                || simples == typeof(Guid) || simples == typeof(DateTime))
+            if (simples == typeof(string) || simples.IsPrimitive)
             {
                 string? texto = ctx.Request.Query[p.Name!];
                 if (string.IsNullOrEmpty(texto))
                     return (p.HasDefaultValue || simples != tipo, p.HasDefaultValue ? p.DefaultValue : null);
                 try
                 {
-                    object valor = simples == typeof(string) ? texto!
-                        : simples.IsEnum ? Enum.Parse(simples, texto!, true)
-                        : simples == typeof(Guid) ? Guid.Parse(texto!)
-                        : Convert.ChangeType(texto, simples, System.Globalization.CultureInfo.InvariantCulture);
+                    object valor = Convert.ChangeType(texto, simples, System.Globalization.CultureInfo.InvariantCulture);
                     return (true, valor);
                 }
-                catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentException) { return (false, null); }
+                catch (Exception ex) when (ex is FormatException or OverflowException) { return (false, null); }
             }
 
             try
@@ -188,11 +178,7 @@ namespace Microsoft.AspNetCore.Http
     {
         extension(IHeaderDictionary headers)
         {
-            public StringValues Origin
-            {
-                get => headers["Origin"];
-                set => headers["Origin"] = value;
-            }
+            public StringValues Origin => headers["Origin"];
         }
     }
 }

@@ -16,9 +16,9 @@ namespace QuestPDF
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Community, Professional }
 
-    public enum Unit { Point, Millimetre, Centimetre, Inch }
+    public enum Unit { Point, Millimetre }
 
     public interface IContainer { }
 
@@ -76,21 +76,9 @@ namespace QuestPDF.Helpers
 
     public static class Colors
     {
-        public const string Black = "#000000";
-        public const string White = "#FFFFFF";
-
         public static class Red
         {
-            public const string Lighten5 = "#FFEBEE", Lighten4 = "#FFCDD2", Lighten3 = "#EF9A9A", Lighten2 = "#E57373", Lighten1 = "#EF5350";
-            public const string Medium = "#F44336";
-            public const string Darken1 = "#E53935", Darken2 = "#D32F2F", Darken3 = "#C62828", Darken4 = "#B71C1C";
-        }
-
-        public static class Grey
-        {
-            public const string Lighten5 = "#FAFAFA", Lighten4 = "#F5F5F5", Lighten3 = "#EEEEEE", Lighten2 = "#E0E0E0", Lighten1 = "#BDBDBD";
-            public const string Medium = "#9E9E9E";
-            public const string Darken1 = "#757575", Darken2 = "#616161", Darken3 = "#424242", Darken4 = "#212121";
+            public const string Lighten4 = "#FFCDD2", Medium = "#F44336", Darken2 = "#D32F2F";
         }
     }
 }
@@ -133,12 +121,11 @@ namespace QuestPDF.Fluent
     {
         internal float Largura = 595.4f, Altura = 842f, Margem;
         internal TextStyle Estilo = TextStyle.Default;
-        internal readonly Slot Cabecalho = new(), Conteudo = new(), Rodape = new();
+        internal readonly Slot Conteudo = new(), Rodape = new();
 
         public void Size(Helpers.PageSize tamanho) { Largura = tamanho.Width; Altura = tamanho.Height; }
         public void Margin(float valor, Unit unidade = Unit.Point) => Margem = Medidas.Pontos(valor, unidade);
         public void DefaultTextStyle(Func<TextStyle, TextStyle> estilo) => Estilo = estilo(Estilo);
-        public IContainer Header() => Cabecalho;
         public IContainer Content() => Conteudo;
         public IContainer Footer() => Rodape;
     }
@@ -158,24 +145,21 @@ namespace QuestPDF.Fluent
     public sealed class RowDescriptor
     {
         internal readonly LinhaEl El = new();
-        public void Spacing(float valor) => El.Espaco = valor;
-        public IContainer RelativeItem(float size = 1) => Novo(LinhaEl.Relativo, size);
-        public IContainer ConstantItem(float size) => Novo(LinhaEl.Constante, size);
-        public IContainer AutoItem() => Novo(LinhaEl.Auto, 0);
+        public IContainer RelativeItem(float size = 1) => Novo(false, size);
+        public IContainer ConstantItem(float size) => Novo(true, size);
 
-        IContainer Novo(int tipo, float tamanho)
+        IContainer Novo(bool constante, float tamanho)
         {
             var s = new Slot();
-            El.Itens.Add((tipo, tamanho, s));
+            El.Itens.Add((constante, tamanho, s));
             return s;
         }
     }
 
     public sealed class TableColumnsDefinitionDescriptor
     {
-        internal readonly List<(bool Relativa, float Tamanho)> Colunas = new();
-        public void RelativeColumn(float size = 1) => Colunas.Add((true, size));
-        public void ConstantColumn(float size) => Colunas.Add((false, size));
+        internal readonly List<float> Colunas = new();
+        public void RelativeColumn(float size = 1) => Colunas.Add(size);
     }
 
     public class TableCellDescriptor
@@ -213,11 +197,7 @@ namespace QuestPDF.Fluent
     /// <summary>Returned by Text(string): one span, styled by the generic style calls.</summary>
     public sealed class TextBlockDescriptor : TextSpanDescriptor
     {
-        readonly TextoEl texto;
-        internal TextBlockDescriptor(TextoEl texto) : base(texto.Trechos[0]) { this.texto = texto; }
-        public TextBlockDescriptor AlignLeft() { texto.Alinhamento = 0; return this; }
-        public TextBlockDescriptor AlignCenter() { texto.Alinhamento = 1; return this; }
-        public TextBlockDescriptor AlignRight() { texto.Alinhamento = 2; return this; }
+        internal TextBlockDescriptor(TextoEl texto) : base(texto.Trechos[0]) { }
     }
 
     public sealed class TextDescriptor
@@ -225,9 +205,6 @@ namespace QuestPDF.Fluent
         internal readonly TextoEl El = new();
 
         public void DefaultTextStyle(Func<TextStyle, TextStyle> estilo) => El.Estilo = estilo(El.Estilo);
-        public void AlignLeft() => El.Alinhamento = 0;
-        public void AlignCenter() => El.Alinhamento = 1;
-        public void AlignRight() => El.Alinhamento = 2;
         public TextSpanDescriptor Span(string? texto) => Novo(new Trecho { Texto = texto ?? "" });
         public TextSpanDescriptor CurrentPageNumber() => Novo(new Trecho { Tipo = Trecho.Pagina });
         public TextSpanDescriptor TotalPages() => Novo(new Trecho { Tipo = Trecho.TotalPaginas });
@@ -258,9 +235,7 @@ namespace QuestPDF.Fluent
     {
         readonly ImagemEl el;
         internal ImageDescriptor(ImagemEl el) { this.el = el; }
-        public ImageDescriptor FitWidth() { el.Modo = ImagemEl.Largura; return this; }
-        public ImageDescriptor FitHeight() { el.Modo = ImagemEl.Altura; return this; }
-        public ImageDescriptor FitArea() { el.Modo = ImagemEl.Area; return this; }
+        public ImageDescriptor FitArea() { el.Area = true; return this; }
     }
 
     public sealed class SvgImageDescriptor
@@ -306,12 +281,6 @@ namespace QuestPDF.Fluent
             Por(c, d.El);
         }
 
-        public static ITableCellContainer ColumnSpan(this ITableCellContainer c, uint colunas)
-        {
-            ((Celula)c).Colunas = (int)Math.Max(1, colunas);
-            return c;
-        }
-
         public static TextBlockDescriptor Text(this IContainer c, string? texto)
         {
             var el = Por(c, new TextoEl());
@@ -334,9 +303,6 @@ namespace QuestPDF.Fluent
         public static IContainer PaddingHorizontal(this IContainer c, float v) => Por(c, new PaddingEl { E = v, D = v });
         public static IContainer PaddingVertical(this IContainer c, float v) => Por(c, new PaddingEl { C = v, B = v });
         public static IContainer PaddingTop(this IContainer c, float v) => Por(c, new PaddingEl { C = v });
-        public static IContainer PaddingBottom(this IContainer c, float v) => Por(c, new PaddingEl { B = v });
-        public static IContainer PaddingLeft(this IContainer c, float v) => Por(c, new PaddingEl { E = v });
-        public static IContainer PaddingRight(this IContainer c, float v) => Por(c, new PaddingEl { D = v });
 
         // Border calls in a row build one border element; BorderColor sets the colour of the border before it.
         static BordaEl Borda(IContainer c) => c as BordaEl ?? Por(c, new BordaEl());
@@ -349,12 +315,9 @@ namespace QuestPDF.Fluent
 
         public static IContainer Background(this IContainer c, string cor) => Por(c, new FundoEl { Cor = cor });
 
-        public static IContainer AlignLeft(this IContainer c) => Por(c, new AlinharEl { H = 0 });
         public static IContainer AlignCenter(this IContainer c) => Por(c, new AlinharEl { H = 1 });
         public static IContainer AlignRight(this IContainer c) => Por(c, new AlinharEl { H = 2 });
-        public static IContainer AlignTop(this IContainer c) => Por(c, new AlinharEl { V = 0 });
         public static IContainer AlignMiddle(this IContainer c) => Por(c, new AlinharEl { V = 1 });
-        public static IContainer AlignBottom(this IContainer c) => Por(c, new AlinharEl { V = 2 });
 
         public static IContainer Width(this IContainer c, float v) => Por(c, new TamanhoEl { Largura = v });
         public static IContainer Height(this IContainer c, float v) => Por(c, new TamanhoEl { Altura = v });

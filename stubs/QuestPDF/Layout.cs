@@ -17,15 +17,7 @@ namespace QuestPDF.Elements
 
     internal static class Medidas
     {
-        public const float Infinito = 1e6f;
-
-        public static float Pontos(float valor, Unit unidade) => unidade switch
-        {
-            Unit.Millimetre => valor * 72f / 25.4f,
-            Unit.Centimetre => valor * 72f / 2.54f,
-            Unit.Inch => valor * 72f,
-            _ => valor,
-        };
+        public static float Pontos(float valor, Unit unidade) => unidade == Unit.Millimetre ? valor * 72f / 25.4f : valor;
     }
 
     internal abstract class Elemento
@@ -47,10 +39,7 @@ namespace QuestPDF.Elements
         public override void Desenhar(Contexto c, float x, float y, float l, float a) => Filho?.Desenhar(c, x, y, l, a);
     }
 
-    internal sealed class Celula : Slot, ITableCellContainer
-    {
-        public int Colunas = 1;
-    }
+    internal sealed class Celula : Slot, ITableCellContainer { }
 
     internal sealed class PaddingEl : Slot
     {
@@ -94,7 +83,7 @@ namespace QuestPDF.Elements
         }
     }
 
-    /// <summary>H/V: -1 none, 0 start, 1 centre, 2 end. The child keeps its natural size on an aligned axis.</summary>
+    /// <summary>H/V: -1 none, 1 centre, 2 end. The child keeps its natural size on an aligned axis.</summary>
     internal sealed class AlinharEl : Slot
     {
         public int H = -1, V = -1;
@@ -157,80 +146,56 @@ namespace QuestPDF.Elements
         }
     }
 
-    /// <summary>Constant and auto items take their width first; relative items share the rest by weight.</summary>
+    /// <summary>Constant items take their width first; relative items share the rest by weight.</summary>
     internal sealed class LinhaEl : Elemento
     {
-        public const int Relativo = 0, Constante = 1, Auto = 2;
-        public readonly List<(int Tipo, float Tamanho, Slot Slot)> Itens = new();
-        public float Espaco;
+        public readonly List<(bool Constante, float Tamanho, Slot Slot)> Itens = new();
 
-        float[] Larguras(Contexto c, float l, float a)
+        float[] Larguras(float l)
         {
-            var w = new float[Itens.Count];
-            float fixo = Espaco * Math.Max(0, Itens.Count - 1), pesos = 0;
-            for (var i = 0; i < Itens.Count; i++)
-            {
-                var (tipo, tam, slot) = Itens[i];
-                if (tipo == Relativo) { pesos += tam; continue; }
-                w[i] = tipo == Constante ? tam : slot.Medir(c, Medidas.Infinito, a).L;
-                fixo += w[i];
-            }
-            var livre = Math.Max(0, l - fixo);
-            for (var i = 0; i < Itens.Count; i++)
-                if (Itens[i].Tipo == Relativo && pesos > 0) w[i] = livre * Itens[i].Tamanho / pesos;
-            return w;
+            var livre = Math.Max(0, l - Itens.Where(i => i.Constante).Sum(i => i.Tamanho));
+            var pesos = Itens.Where(i => !i.Constante).Sum(i => i.Tamanho);
+            return Itens.Select(i => i.Constante ? i.Tamanho : pesos > 0 ? livre * i.Tamanho / pesos : 0).ToArray();
         }
 
         public override Tam Medir(Contexto c, float l, float a)
         {
-            var w = Larguras(c, l, a);
+            var w = Larguras(l);
             float alt = 0;
             for (var i = 0; i < Itens.Count; i++) alt = Math.Max(alt, Itens[i].Slot.Medir(c, w[i], a).A);
-            var larg = Itens.Any(i => i.Tipo == Relativo) ? l : w.Sum() + Espaco * Math.Max(0, Itens.Count - 1);
-            return new Tam(larg, alt);
+            return new Tam(Itens.Any(i => !i.Constante) ? l : w.Sum(), alt);
         }
 
         public override void Desenhar(Contexto c, float x, float y, float l, float a)
         {
-            var w = Larguras(c, l, a);
+            var w = Larguras(l);
             using (c.SemQuebra())
             {
                 for (var i = 0; i < Itens.Count; i++)
                 {
                     Itens[i].Slot.Desenhar(c, x, y, w[i], a);
-                    x += w[i] + Espaco;
+                    x += w[i];
                 }
             }
         }
     }
 
-    /// <summary>Cells fill the columns left to right (ColumnSpan counted); the header rows are repeated
-    /// at the top of a page that starts inside the table.</summary>
+    /// <summary>Cells fill the columns left to right, columns share the width by weight; the header rows
+    /// are repeated at the top of a page that starts inside the table.</summary>
     internal sealed class TabelaEl : Elemento
     {
-        public readonly List<(bool Relativa, float Tamanho)> Colunas = new();
+        public readonly List<float> Colunas = new();
         public readonly List<Celula> Cabecalho = new(), Corpo = new();
 
         float[] Larguras(float l)
         {
-            float fixo = Colunas.Where(c => !c.Relativa).Sum(c => c.Tamanho);
-            float pesos = Colunas.Where(c => c.Relativa).Sum(c => c.Tamanho);
-            return Colunas.Select(c => c.Relativa ? (pesos > 0 ? Math.Max(0, l - fixo) * c.Tamanho / pesos : 0) : c.Tamanho).ToArray();
+            var pesos = Colunas.Sum();
+            return Colunas.Select(c => pesos > 0 ? l * c / pesos : 0).ToArray();
         }
 
-        List<List<(Celula Cel, float X, float L)>> Linhas(List<Celula> celulas, float[] w)
-        {
-            var linhas = new List<List<(Celula, float, float)>>();
-            var col = w.Length;
-            foreach (var cel in celulas)
-            {
-                var n = Math.Min(cel.Colunas, Math.Max(1, w.Length));
-                if (col + n > w.Length) { linhas.Add(new()); col = 0; }
-                linhas[linhas.Count - 1].Add((cel, w.Take(col).Sum(), w.Skip(col).Take(n).Sum()));
-                col += n;
-            }
-            return linhas;
-        }
+        List<List<(Celula Cel, float X, float L)>> Linhas(List<Celula> celulas, float[] w) =>
+            celulas.Select((cel, i) => (cel, i)).GroupBy(x => x.i / w.Length)
+                .Select(g => g.Select(x => (x.cel, w.Take(x.i % w.Length).Sum(), w[x.i % w.Length])).ToList()).ToList();
 
         static float Altura(Contexto c, List<(Celula Cel, float X, float L)> linha, float a) =>
             linha.Count == 0 ? 0 : linha.Max(x => x.Cel.Medir(c, x.L, a).A);
@@ -284,7 +249,6 @@ namespace QuestPDF.Elements
     {
         public readonly List<Trecho> Trechos = new();
         public TextStyle Estilo = TextStyle.Default;
-        public int Alinhamento;
 
         sealed class Parte { public string Texto = ""; public XFont Fonte = null!; public string Cor = ""; public float X; }
         sealed class Linha { public readonly List<Parte> Partes = new(); public float L, LTexto, A; }
@@ -357,10 +321,9 @@ namespace QuestPDF.Elements
             if (c.PaginaEm is { } pagina) c.Pagina = pagina(y);
             foreach (var linha in Quebrar(c, l))
             {
-                var dx = (l - linha.LTexto) * Alinhamento / 2;
                 foreach (var p in linha.Partes)
                 {
-                    var (px, py, texto, fonte, cor) = (x + dx + p.X, y, p.Texto.TrimEnd(), p.Fonte, p.Cor);
+                    var (px, py, texto, fonte, cor) = (x + p.X, y, p.Texto.TrimEnd(), p.Fonte, p.Cor);
                     if (texto.Length > 0)
                         c.Operacao(py, py + linha.A, g => g.DrawString(texto, fonte, new XSolidBrush(Contexto.Cor(cor)), px, py, XStringFormats.TopLeft));
                 }
@@ -369,11 +332,10 @@ namespace QuestPDF.Elements
         }
     }
 
-    /// <summary>A PNG image keeping its aspect ratio: fitted to the width (the default), the height or both.</summary>
+    /// <summary>A PNG image keeping its aspect ratio: fitted to the width (the default) or to the whole box.</summary>
     internal sealed class ImagemEl : Elemento
     {
-        public const int Largura = 0, Altura = 1, Area = 2;
-        public int Modo = Largura;
+        public bool Area;
         readonly byte[] png;
 
         public ImagemEl(byte[] png) { this.png = png; }
@@ -382,12 +344,7 @@ namespace QuestPDF.Elements
         {
             var img = c.Imagem(png);
             float pl = Math.Max(1, img.PixelWidth), pa = Math.Max(1, img.PixelHeight);
-            var escala = Modo switch
-            {
-                Altura => a / pa,
-                Area => Math.Min(l / pl, a / pa),
-                _ => l / pl,
-            };
+            var escala = Area ? Math.Min(l / pl, a / pa) : l / pl;
             return new Tam(pl * escala, pa * escala);
         }
 

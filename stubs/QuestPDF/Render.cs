@@ -16,7 +16,7 @@ namespace QuestPDF.Elements
         static bool fontesProntas;
 
         sealed record Fatia(float Inicio, float Fim, Repeticao? Repetir);
-        sealed record Plano(Fluent.PageDescriptor P, Contexto C, float Cab, float Rod, List<Fatia> Fatias);
+        sealed record Plano(Fluent.PageDescriptor P, Contexto C, float Rod, List<Fatia> Fatias);
 
         public static void Gerar(DocumentoEl doc, Stream destino)
         {
@@ -47,10 +47,10 @@ namespace QuestPDF.Elements
 
             using var pdf = new PdfDocument();
             var n = 0;
-            foreach (var (p, c, cab, rod, fatias) in planos)
+            foreach (var (p, c, rod, fatias) in planos)
             {
                 var l = p.Largura - 2 * p.Margem;
-                var topo = p.Margem + cab;
+                var topo = p.Margem;
                 foreach (var f in fatias)
                 {
                     var pagina = pdf.AddPage();
@@ -59,7 +59,6 @@ namespace QuestPDF.Elements
                     using var g = XGraphics.FromPdfPage(pagina);
                     c.Pagina = ++n;
                     c.TotalPaginas = total;
-                    Fixo(c, g, p.Cabecalho, p.Margem, p.Margem, l, cab);
                     Fixo(c, g, p.Rodape, p.Margem, p.Altura - p.Margem - rod, l, rod);
 
                     var rh = f.Repetir?.Altura ?? 0;
@@ -90,13 +89,12 @@ namespace QuestPDF.Elements
         {
             var c = new Contexto { EstiloPagina = p.Estilo, TotalPaginas = total, PaginaEm = paginaEm };
             var l = p.Largura - 2 * p.Margem;
-            var cab = p.Cabecalho.Medir(c, l, p.Altura).A;
             var rod = p.Rodape.Medir(c, l, p.Altura).A;
-            var area = p.Altura - 2 * p.Margem - cab - rod;
+            var area = p.Altura - 2 * p.Margem - rod;
             var alt = p.Conteudo.Medir(c, l, area).A;
             p.Conteudo.Desenhar(c, 0, 0, l, alt);
             c.PaginaEm = null;
-            return new Plano(p, c, cab, rod, Fatiar(c.Quebras, alt, area));
+            return new Plano(p, c, rod, Fatiar(c.Quebras, alt, area));
         }
 
         /// <summary>Each page ends at the last break point that fits; content without one is cut at the page end.</summary>
@@ -121,7 +119,7 @@ namespace QuestPDF.Elements
             }
         }
 
-        /// <summary>Header and footer are laid out again on every page, for the page numbers.</summary>
+        /// <summary>The footer is laid out again on every page, for the page numbers.</summary>
         static void Fixo(Contexto c, XGraphics g, Slot s, float x, float y, float l, float a)
         {
             if (a <= 0) return;

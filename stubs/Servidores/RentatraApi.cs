@@ -1,4 +1,4 @@
-// Substituto da rentaTra.Api (api.portalnotas.example): login, licença, empresas, máquinas, processamentos, consultas e resumos de notas.
+// Substituto da rentaTra.Api (api.portalnotas.example): login, licença, empresas, máquinas e o pedido de processamento.
 // Os dados ficam em rentatra-api.json na pasta de dados, lido e gravado a cada pedido.
 // A licença é sempre recusada: nada aqui ativa uma licença.
 using System.Security.Cryptography;
@@ -10,8 +10,7 @@ public static class RentatraApi
 {
     private const string Host = "api.portalnotas.example";
     private const string Arquivo = "rentatra-api.json";
-    private const int IntervaloMinimoMinutos = 70;
-    private const string MensagemLicenca = "Licença inativa: nenhum plano ativo para este cliente.";
+    private const string MensagemLicenca = "Nenhum plano ativo para este cliente.";
 
     private static readonly object Trava = new();
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
@@ -81,23 +80,6 @@ public static class RentatraApi
             return Results.Ok(new { mensagem = "Empresa removida." });
         })).RequireHost(Host);
 
-        app.MapPost("/api/licenca/cnpj/consulta", (ConsultaPedido p) => ComDados(caminho, d =>
-        {
-            var e = d.Empresas.FirstOrDefault(x => x.ClienteId == p.ClienteId && x.Cnpj == Digitos(p.Cnpj));
-            if (e == null) return Erro(404, "Empresa não encontrada.");
-            var proxima = DateTime.UtcNow.AddMinutes(Math.Max(p.IntervaloDesejadoMinutos, IntervaloMinimoMinutos));
-            switch (p.Tipo)
-            {
-                case "NFE": e.UltimoNsuNFe = p.NovoNsu ?? e.UltimoNsuNFe; e.ProximaConsultaPermitidaNFe = proxima; break;
-                case "NFSE": e.UltimoNsuNFSe = p.NovoNsu ?? e.UltimoNsuNFSe; e.ProximaConsultaPermitidaNFSe = proxima; break;
-                case "CTE": e.UltimoNsuCTe = p.NovoNsu ?? e.UltimoNsuCTe; e.ProximaConsultaPermitidaCTe = proxima; break;
-                default: return Erro(400, "Tipo inválido.");
-            }
-            d.Consultas.Add(new Consulta { ClienteId = p.ClienteId, Cnpj = e.Cnpj, Tipo = p.Tipo, NovoNsu = p.NovoNsu, Quando = DateTime.UtcNow, ProximaConsultaPermitida = proxima });
-            d.Alterado = true;
-            return Results.Ok(new { proximaConsultaPermitida = proxima });
-        })).RequireHost(Host);
-
         app.MapPost("/api/licenca/maquina", (RegistroMaquinaPedido p) => ComDados(caminho, d =>
         {
             if (!d.Usuarios.Any(u => u.ClienteId == p.ClienteId)) return Erro(404, "Cliente não encontrado.");
@@ -130,46 +112,6 @@ public static class RentatraApi
         {
             if (!d.Usuarios.Any(u => u.ClienteId == p.ClienteId)) return Erro(404, "Cliente não encontrado.");
             return Erro(403, MensagemLicenca + " Processamento não autorizado.");
-        })).RequireHost(Host);
-
-        app.MapPost("/api/processamento/sinal-vida", (ProcessamentoPedido p) => ComDados(caminho, d =>
-        {
-            var proc = d.Processamentos.FirstOrDefault(x => x.Id == p.ProcessamentoId && x.MaquinaId == p.MaquinaId && x.Fim == null);
-            if (proc == null) return Erro(404, "Processamento não encontrado.");
-            proc.UltimoSinal = DateTime.UtcNow;
-            d.Alterado = true;
-            return Results.Ok(new { mensagem = "Sinal recebido." });
-        })).RequireHost(Host);
-
-        app.MapPost("/api/processamento/finalizar", (ProcessamentoPedido p) => ComDados(caminho, d =>
-        {
-            var proc = d.Processamentos.FirstOrDefault(x => x.Id == p.ProcessamentoId && x.MaquinaId == p.MaquinaId && x.Fim == null);
-            if (proc == null) return Erro(404, "Processamento não encontrado.");
-            proc.Fim = DateTime.UtcNow;
-            proc.Sucesso = p.Sucesso;
-            proc.Erro = p.Erro;
-            proc.QuantidadeBaixada = p.QuantidadeBaixada;
-            proc.QuantidadeErro = p.QuantidadeErro;
-            d.Alterado = true;
-            return Results.Ok(new { mensagem = "Processamento finalizado." });
-        })).RequireHost(Host);
-
-        app.MapPost("/api/notas/lote", (LotePedido p) => ComDados(caminho, d =>
-        {
-            string cnpj = Digitos(p.CnpjManifestador);
-            if (!d.Empresas.Any(e => e.ClienteId == p.ClienteId && e.Cnpj == cnpj)) return Erro(404, "Empresa não encontrada.");
-            int adicionadas = 0;
-            foreach (var n in p.Notas ?? new())
-            {
-                if (string.IsNullOrEmpty(n.ChaveAcesso) || d.Notas.Any(x => x.CnpjManifestador == cnpj && x.ChaveAcesso == n.ChaveAcesso))
-                    continue;
-                n.ClienteId = p.ClienteId;
-                n.CnpjManifestador = cnpj;
-                d.Notas.Add(n);
-                adicionadas++;
-            }
-            d.Alterado = adicionadas > 0;
-            return Results.Ok(new { adicionadas });
         })).RequireHost(Host);
     }
 
@@ -208,9 +150,6 @@ public static class RentatraApi
         public List<Usuario> Usuarios { get; set; } = new();
         public List<Empresa> Empresas { get; set; } = new();
         public List<Maquina> Maquinas { get; set; } = new();
-        public List<Processamento> Processamentos { get; set; } = new();
-        public List<Consulta> Consultas { get; set; } = new();
-        public List<Nota> Notas { get; set; } = new();
         [System.Text.Json.Serialization.JsonIgnore] public bool Alterado { get; set; }
     }
 
@@ -251,57 +190,9 @@ public static class RentatraApi
         public DateTime UltimoRegistro { get; set; }
     }
 
-    private sealed class Processamento
-    {
-        public int Id { get; set; }
-        public int ClienteId { get; set; }
-        public string Cnpj { get; set; } = "";
-        public int MaquinaId { get; set; }
-        public string Tipo { get; set; } = "";
-        public DateTime Inicio { get; set; }
-        public DateTime? UltimoSinal { get; set; }
-        public DateTime? Fim { get; set; }
-        public bool? Sucesso { get; set; }
-        public string? Erro { get; set; }
-        public int QuantidadeBaixada { get; set; }
-        public int QuantidadeErro { get; set; }
-    }
-
-    private sealed class Consulta
-    {
-        public int ClienteId { get; set; }
-        public string Cnpj { get; set; } = "";
-        public string? Tipo { get; set; }
-        public long? NovoNsu { get; set; }
-        public DateTime Quando { get; set; }
-        public DateTime ProximaConsultaPermitida { get; set; }
-    }
-
-    private sealed class Nota
-    {
-        public int ClienteId { get; set; }
-        public string CnpjManifestador { get; set; } = "";
-        public string? Tipo { get; set; }
-        public string? ChaveAcesso { get; set; }
-        public long Nsu { get; set; }
-        public DateTime? DataEmissao { get; set; }
-        public string? NomeEmitente { get; set; }
-        public string? CnpjEmitente { get; set; }
-        public string? NomeDestinatario { get; set; }
-        public string? CnpjDestinatario { get; set; }
-        public string? NumeroNota { get; set; }
-        public decimal? ValorTotal { get; set; }
-        public decimal? ValorBcIbsCbs { get; set; }
-        public decimal? ValorIbs { get; set; }
-        public decimal? ValorCbs { get; set; }
-        public decimal? ValorIs { get; set; }
-    }
-
     private sealed record LoginPedido(string? Email, string? Senha);
     private sealed record EmpresaPedido(int ClienteId, string? Cnpj, string? RazaoSocial, bool MonitorarNFe, bool MonitorarNFSe, bool MonitorarCTe, bool ManifestarAutomatica);
-    private sealed record ConsultaPedido(int ClienteId, string? Cnpj, string? Tipo, long? NovoNsu, int IntervaloDesejadoMinutos);
-    private sealed record ProcessamentoPedido(int ClienteId, string? Cnpj, int MaquinaId, string? Tipo, int ProcessamentoId, bool Sucesso, string? Erro, int QuantidadeBaixada, int QuantidadeErro);
-    private sealed record LotePedido(int ClienteId, string? CnpjManifestador, List<Nota>? Notas);
+    private sealed record ProcessamentoPedido(int ClienteId);
 
     // "maquinaId" é o identificador (texto) ao registrar e o número da máquina ao desautorizar.
     private sealed record RegistroMaquinaPedido(int ClienteId, string? MaquinaId, string? NomeComputador, string? VersaoAgente);

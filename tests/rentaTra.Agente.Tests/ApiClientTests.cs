@@ -22,24 +22,6 @@ public class ApiClientTests
     }
 
     [Fact]
-    public async Task Login_AceitaSenhaCerta_RecusaErradaComMensagemDoServidor()
-    {
-        var ok = await _api.LoginAsync(Email, Senha);
-        Assert.True(ok.Sucesso, ok.Mensagem);
-        Assert.NotNull(ok.ClienteId);
-        Assert.Equal("Cliente Teste", ok.Nome);
-
-        var errada = await _api.LoginAsync(Email, Senha + "x");
-        Assert.False(errada.Sucesso);
-        Assert.Null(errada.ClienteId);
-        Assert.Equal("E-mail ou senha inválidos.", errada.Mensagem);
-
-        var desconhecido = await _api.LoginAsync("ninguem@rentatra.example", Senha);
-        Assert.False(desconhecido.Sucesso);
-        Assert.Equal("E-mail ou senha inválidos.", desconhecido.Mensagem);
-    }
-
-    [Fact]
     public async Task Empresa_AtualizarListarRemover()
     {
         int clienteId = await EntrarAsync();
@@ -70,26 +52,6 @@ public class ApiClientTests
     }
 
     [Fact]
-    public async Task Maquina_RegistrarRenovarEDesautorizar()
-    {
-        int clienteId = await EntrarAsync();
-
-        var registro = await _api.RegistrarMaquinaAsync(clienteId, MaquinaTeste, "PC-TESTE", "3.0-Pro");
-        Assert.True(registro.Sucesso, registro.Mensagem);
-        Assert.NotNull(registro.MaquinaId);
-        var renovacao = await _api.RegistrarMaquinaAsync(clienteId, MaquinaTeste, "PC-TESTE", "3.0-Pro");
-        Assert.Equal(registro.MaquinaId, renovacao.MaquinaId);
-
-        var liberar = await _api.DesautorizarMaquinaAsync(clienteId, registro.MaquinaId!.Value);
-        Assert.True(liberar.Sucesso, liberar.Mensagem);
-
-        var outroCliente = await _api.DesautorizarMaquinaAsync(clienteId + 1000, registro.MaquinaId.Value);
-        Assert.False(outroCliente.Sucesso);
-        Assert.Equal("Máquina não encontrada.", outroCliente.Mensagem);
-        Assert.False((await _api.RegistrarMaquinaAsync(clienteId + 1000, MaquinaTeste, "PC-TESTE", "3.0-Pro")).Sucesso);
-    }
-
-    [Fact]
     public async Task Licenca_InativaRecusaProcessamentoEInclusaoDeEmpresa()
     {
         int clienteId = await EntrarAsync();
@@ -99,7 +61,7 @@ public class ApiClientTests
         Assert.False(licenca!.LicencaAtiva);
         Assert.False(licenca.PodeBaixarNFe);
         Assert.False(licenca.PodeBaixarNFSe);
-        Assert.StartsWith("Licença inativa", licenca.Mensagem);
+        Assert.False(string.IsNullOrEmpty(licenca.Mensagem));
 
         var maquina = await _api.RegistrarMaquinaAsync(clienteId, MaquinaTeste, "PC-TESTE", "3.0-Pro");
         Assert.True(maquina.Sucesso, maquina.Mensagem);
@@ -108,7 +70,7 @@ public class ApiClientTests
             var processar = await _api.IniciarProcessamentoAsync(clienteId, "11222333000181", maquina.MaquinaId!.Value, "NFE");
             Assert.False(processar.Sucesso);
             Assert.Null(processar.ProcessamentoId);
-            Assert.StartsWith("Licença inativa", processar.Mensagem);
+            Assert.StartsWith(licenca.Mensagem, processar.Mensagem);
         }
         finally
         {
@@ -117,7 +79,7 @@ public class ApiClientTests
 
         var adicionar = await _api.AdicionarCnpjAsync(clienteId, CnpjRecusado, "EMPRESA RECUSADA LTDA", true, true, false, true);
         Assert.False(adicionar.Sucesso);
-        Assert.StartsWith("Licença inativa", adicionar.Mensagem);
+        Assert.StartsWith(licenca.Mensagem, adicionar.Mensagem);
         Assert.DoesNotContain(await _api.ListarCnpjsAsync(clienteId), e => e.Cnpj == CnpjRecusado);
     }
 

@@ -90,15 +90,15 @@ public class FormularioTests
     }
 
     [Fact]
-    public async Task Baixar_DevolveXmlEDanfeDaChave_ERecusaCertificadoDesconhecido()
+    public async Task Baixar_DevolveXmlEDanfeDaChave_InformaChaveDesconhecida_ERecusaCertificadoDesconhecido()
     {
-        string cnpj = Suporte.Cnpj(21), chave = Suporte.Chave(Suporte.Cnpj(96));
+        string cnpj = Suporte.Cnpj(21), chave = Suporte.Chave(Suporte.Cnpj(96)), desconhecida = Suporte.Chave(Suporte.Cnpj(96));
         Suporte.LimparEmpresa("nfe", cnpj);
         Suporte.PorDocumento("nfe", cnpj, "1", $"<nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"4.00\"><NFe><infNFe Id=\"NFe{chave}\" versao=\"4.00\">" +
             "<ide><nNF>9</nNF><serie>1</serie><dhEmi>2026-01-05T10:00:00-03:00</dhEmi><tpNF>1</tpNF><tpAmb>1</tpAmb></ide><emit><CNPJ>11222333009696</CNPJ><xNome>EMITENTE</xNome></emit>" +
             $"<total><ICMSTot><vNF>10.00</vNF></ICMSTot></total></infNFe></NFe><protNFe versao=\"4.00\"><infProt><chNFe>{chave}</chNFe><cStat>100</cStat><nProt>135260000000001</nProt></infProt></protNFe></nfeProc>");
 
-        string Corpo(string thumb) => $"{{\"thumbprint\":\"{thumb}\",\"cnpj\":\"{cnpj}\",\"chaves\":[\"{chave}\"],\"gerarPdf\":true}}";
+        string Corpo(string thumb) => $"{{\"thumbprint\":\"{thumb}\",\"cnpj\":\"{cnpj}\",\"chaves\":[\"{chave}\",\"{desconhecida}\"],\"gerarPdf\":true}}";
         var ruim = await Http.PostAsync(Api + "/api/baixar", new StringContent(Corpo("00FF"), Encoding.UTF8, "application/json"));
         Assert.Equal(400, (int)ruim.StatusCode);
         Assert.Contains("Certificado inv", await ruim.Content.ReadAsStringAsync());
@@ -109,6 +109,7 @@ public class FormularioTests
         Assert.True(json.Contains("\"sucesso\":true"), json);
         Assert.Contains($"NFe{chave}", json);
         Assert.Contains("\"pdfBytes\":\"JVBER", json); // "%PDF" em base64
+        Assert.Contains("137 - Nenhum documento localizado", json);
     }
 
     [Fact]

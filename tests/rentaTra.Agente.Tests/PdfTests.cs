@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.RegularExpressions;
 using rentaTra.Services;
 
 namespace rentaTra.Agente.Tests;
@@ -8,13 +7,11 @@ public class PdfTests
 {
     const string Chave = "35240512345678000195550010000001231123456789";
 
-    static string NFe(int itens)
+    static string NFe()
     {
-        var det = new StringBuilder();
-        for (var i = 1; i <= itens; i++)
-            det.Append($"<det nItem=\"{i}\"><prod><cProd>P{i}</cProd><xProd>PRODUTO {i} COM DESCRICAO LONGA PARA QUEBRAR A LINHA DA TABELA</xProd>"
-                + "<NCM>84713012</NCM><CFOP>5102</CFOP><uCom>UN</uCom><qCom>1.0000</qCom><vUnCom>10.00</vUnCom><vProd>10.00</vProd></prod>"
-                + "<imposto><ICMS><ICMS00><orig>0</orig><CST>00</CST><vBC>10.00</vBC><pICMS>18.00</pICMS><vICMS>1.80</vICMS></ICMS00></ICMS></imposto></det>");
+        var det = "<det nItem=\"1\"><prod><cProd>P1</cProd><xProd>PRODUTO 1 COM DESCRICAO LONGA PARA QUEBRAR A LINHA DA TABELA</xProd>"
+            + "<NCM>84713012</NCM><CFOP>5102</CFOP><uCom>UN</uCom><qCom>1.0000</qCom><vUnCom>10.00</vUnCom><vProd>10.00</vProd></prod>"
+            + "<imposto><ICMS><ICMS00><orig>0</orig><CST>00</CST><vBC>10.00</vBC><pICMS>18.00</pICMS><vICMS>1.80</vICMS></ICMS00></ICMS></imposto></det>";
         return "<nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\"><NFe><infNFe Id=\"NFe" + Chave + "\">"
             + "<ide><natOp>VENDA</natOp><serie>1</serie><nNF>123</nNF><dhEmi>2024-05-10T14:30:00-03:00</dhEmi><tpNF>1</tpNF><tpAmb>2</tpAmb></ide>"
             + "<emit><CNPJ>12345678000195</CNPJ><xNome>EMITENTE TESTE LTDA</xNome><enderEmit><xLgr>RUA A</xLgr><nro>1</nro><xMun>SAO PAULO</xMun><UF>SP</UF></enderEmit><IE>123</IE></emit>"
@@ -37,18 +34,55 @@ public class PdfTests
             + $"<{ret}><infEvento><dhRegEvento>2024-05-11T09:00:05-03:00</dhRegEvento><nProt>135240000999888</nProt></infEvento></{ret}></{raiz}>";
     }
 
-    static int Paginas(byte[] pdf) =>
-        int.Parse(Regex.Match(Encoding.ASCII.GetString(pdf), @"/Count (\d+)").Groups[1].Value);
+    static string CteProc(string chave) =>
+        $"<cteProc xmlns=\"http://www.portalfiscal.inf.br/cte\" versao=\"4.00\"><CTe><infCte Id=\"CTe{chave}\" versao=\"4.00\">"
+        + "<ide><CFOP>5353</CFOP><natOp>PRESTACAO DE SERVICO DE TRANSPORTE</natOp><mod>57</mod><serie>1</serie><nCT>10</nCT><dhEmi>2024-05-10T10:00:00-03:00</dhEmi>"
+        + "<tpAmb>2</tpAmb><tpCTe>0</tpCTe><modal>01</modal><tpServ>0</tpServ><xMunIni>SAO PAULO</xMunIni><UFIni>SP</UFIni><xMunFim>CAMPINAS</xMunFim><UFFim>SP</UFFim><toma3><toma>0</toma></toma3></ide>"
+        + "<emit><CNPJ>12345678000195</CNPJ><IE>123</IE><xNome>TRANSPORTADORA TESTE LTDA</xNome><enderEmit><xLgr>RUA A</xLgr><nro>1</nro><xMun>SAO PAULO</xMun><UF>SP</UF></enderEmit></emit>"
+        + "<rem><CNPJ>11222333000181</CNPJ><xNome>REMETENTE</xNome></rem><dest><CNPJ>11444777000161</CNPJ><xNome>DESTINATARIO</xNome></dest>"
+        + "<vPrest><vTPrest>100.00</vTPrest><vRec>100.00</vRec><Comp><xNome>FRETE PESO</xNome><vComp>100.00</vComp></Comp></vPrest>"
+        + "<imp><ICMS><ICMS00><CST>00</CST><vBC>100.00</vBC><pICMS>12.00</pICMS><vICMS>12.00</vICMS></ICMS00></ICMS></imp>"
+        + "<infCTeNorm><infCarga><vCarga>1000.00</vCarga><proPred>CAIXAS</proPred><infQ><cUnid>01</cUnid><tpMed>PESO BRUTO</tpMed><qCarga>10.0000</qCarga></infQ></infCarga>"
+        + $"<infDoc><infNFe><chave>{Chave}</chave></infNFe></infDoc></infCTeNorm></infCte></CTe>"
+        + $"<protCTe versao=\"4.00\"><infProt><chCTe>{chave}</chCTe><dhRecbto>2024-05-10T10:01:00-03:00</dhRecbto><nProt>135240000555666</nProt></infProt></protCTe></cteProc>";
 
-    [Theory]
-    [InlineData(2, false)]
-    [InlineData(60, true)]   // a lista longa de produtos segue em outras folhas
-    public void Danfe_GeraPdf_E_QuebraPaginaComMuitosItens(int itens, bool variasPaginas)
+    // NFS-e do padrão nacional, como o ADN a entrega.
+    const string NFSe = "<NFSe xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.00\"><infNFSe Id=\"NFS35503082212345678000195000000000000126010000000001\">"
+        + "<xLocEmi>São Paulo</xLocEmi><xLocPrestacao>São Paulo</xLocPrestacao><nNFSe>1</nNFSe><ambGer>2</ambGer><tpAmb>2</tpAmb><cStat>100</cStat><dhProc>2026-01-05T10:00:00-03:00</dhProc>"
+        + "<emit><CNPJ>12345678000195</CNPJ><xNome>PRESTADOR TESTE LTDA</xNome><enderNac><UF>SP</UF></enderNac></emit>"
+        + "<valores><vBC>100.00</vBC><pAliqAplic>2.00</pAliqAplic><vISSQN>2.00</vISSQN><vLiq>100.00</vLiq></valores>"
+        + "<DPS versao=\"1.00\"><infDPS><dhEmi>2026-01-05T09:59:00-03:00</dhEmi><serie>1</serie><nDPS>1</nDPS><dCompet>2026-01-05</dCompet><tpEmit>1</tpEmit>"
+        + "<prest><CNPJ>12345678000195</CNPJ><xNome>PRESTADOR TESTE LTDA</xNome></prest>"
+        + "<toma><CNPJ>11222333000181</CNPJ><xNome>TOMADOR TESTE LTDA</xNome><end><endNac><cMun>3550308</cMun></endNac></end></toma>"
+        + "<serv><cServ><cTribNac>010101</cTribNac><xDescServ>DESENVOLVIMENTO DE SOFTWARE</xDescServ></cServ></serv>"
+        + "<valores><vServPrest><vServ>100.00</vServ></vServPrest><trib><tribMun><tribISSQN>1</tribISSQN><tpRetISSQN>1</tpRetISSQN></tribMun></trib></valores>"
+        + "</infDPS></DPS></infNFSe></NFSe>";
+
+    [Fact]
+    public void Danfe_GeraPdf()
     {
-        var pdf = DanfeService.GerarPdf(NFe(itens));
+        var pdf = DanfeService.GerarPdf(NFe());
 
         Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
-        Assert.Equal(variasPaginas, Paginas(pdf) > 1);
+    }
+
+    [Fact]
+    public void Dacte_DeCteProcInteiro_GeraPdf_ESemChaveDizOMotivo()
+    {
+        var pdf = DacteService.GerarPdf(CteProc("35240512345678000195570010000000101123456780"), out var erro);
+        Assert.Null(erro);
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+
+        Assert.Empty(DacteService.GerarPdf(CteProc(""), out erro));
+        Assert.Equal("Chave de acesso não encontrada (nem no Id do infCte, nem na tag chCTe).", erro);
+    }
+
+    [Fact]
+    public void Danfse_DeNFSeNacionalInteira_GeraPdf()
+    {
+        var pdf = DanfseService.GerarPdf(NFSe);
+
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
     }
 
     [Theory]

@@ -156,22 +156,4 @@ public class SefazTests
         Assert.False(semChave.Sucesso);
         Assert.Null(semChave.CStat);
     }
-
-    [Fact]
-    public async Task BaixarXmls_TrazANotaCompletaDaChave_EInformaChaveDesconhecida()
-    {
-        string cnpj = Suporte.Cnpj(14);
-        string chave = Suporte.Chave(Suporte.Cnpj(95)), desconhecida = Suporte.Chave(Suporte.Cnpj(95));
-        Suporte.LimparEmpresa("nfe", cnpj);
-        Suporte.PorDocumento("nfe", cnpj, "1", ResNFe(chave));
-        Suporte.PorDocumento("nfe", cnpj, "2", ProcNFe(chave));
-
-        var r = await new NFeService().BaixarXmls(Cert, cnpj, new List<string> { chave, desconhecida }, false);
-
-        Assert.True(r[0].Sucesso, r[0].Erro);
-        Assert.StartsWith("<nfeProc", r[0].Xml);
-        Assert.Equal(chave, r[0].NomeArquivo);
-        Assert.False(r[1].Sucesso);
-        Assert.StartsWith("137 - ", r[1].Erro);
-    }
 }

@@ -18,7 +18,10 @@ fi
 
 mkdir -p "$pasta"
 if [ ! -f "$pasta/cert.pfx" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 1095 -keyout "$pasta/chave.pem" -out "$pasta/cert.pem" \
+  # No x86 o BTLS do Mono recusa a chave cujo d, dp, dq ou qinv seja mais curto que o tamanho cheio: gera outra até servir.
+  until openssl genrsa -traditional -out "$pasta/chave.pem" 2048 2>/dev/null && openssl asn1parse -in "$pasta/chave.pem" |
+    awk -F: '/INTEGER/ { n++; t = length($NF) / 2; if ((n == 4 && t != 256) || (n >= 7 && t != 128)) ruim = 1 } END { exit ruim }'; do :; done
+  openssl req -x509 -key "$pasta/chave.pem" -sha256 -days 1095 -out "$pasta/cert.pem" \
     -subj "/C=BR/O=ICP-Brasil/CN=EMPRESA TESTE:$cnpj" \
     -addext "keyUsage=critical,digitalSignature,nonRepudiation,keyEncipherment" \
     -addext "extendedKeyUsage=clientAuth,emailProtection" 2>/dev/null

@@ -19,8 +19,11 @@ fi
 mkdir -p "$pasta"
 if [ ! -f "$pasta/cert.pfx" ]; then
   # No x86 o BTLS do Mono recusa a chave cujo d, dp, dq ou qinv seja mais curto que o tamanho cheio: gera outra até servir.
-  until openssl genrsa -traditional -out "$pasta/chave.pem" 2048 2>/dev/null && openssl asn1parse -in "$pasta/chave.pem" |
-    awk -F: '/INTEGER/ { n++; t = length($NF) / 2; if ((n == 4 && t != 256) || (n >= 7 && t != 128)) ruim = 1 } END { exit ruim }'; do :; done
+  while :; do
+    openssl genrsa -traditional -out "$pasta/chave.pem" 2048 2>/dev/null
+    openssl asn1parse -in "$pasta/chave.pem" |
+      awk -F: '/INTEGER/ { n++; t = length($NF) / 2; if ((n == 4 && t != 256) || (n >= 7 && t != 128)) ruim = 1 } END { exit ruim }' && break
+  done
   openssl req -x509 -key "$pasta/chave.pem" -sha256 -days 1095 -out "$pasta/cert.pem" \
     -subj "/C=BR/O=ICP-Brasil/CN=EMPRESA TESTE:$cnpj" \
     -addext "keyUsage=critical,digitalSignature,nonRepudiation,keyEncipherment" \

@@ -1396,6 +1396,9 @@ public class FormProControl : UserControl
     private async Task ProcessarTipoAsync(ApiClient.CnpjInfo empresa, string tipo, X509Certificate2 cert, ArmazenamentoLocalService armazenamento, bool forcarDesdeZero)
     {
         string cnpj = empresa.Cnpj;
+        // The ids are read once: a sign-out during the run clears the fields, and this run still
+        // finalizes with them. After a sign-out, a type not yet started does not start.
+        if (_clienteId is not int clienteId || _maquinaId is not int maquinaId) return;
         var progresso = new Progress<(string tipoDocumento, int quantidade)>();
 
         AdicionarLog($"🔐 {cnpj} ({tipo}): solicitando autorização de processamento...");
@@ -1403,7 +1406,7 @@ public class FormProControl : UserControl
         // the method returns before the heartbeat starts and before the finally block, so no
         // processing is finalized, no consultation is registered, and neither the NSU nor the
         // waiting period changes.
-        var iniciar = await _api.IniciarProcessamentoAsync(_clienteId!.Value, cnpj, _maquinaId!.Value, tipo);
+        var iniciar = await _api.IniciarProcessamentoAsync(clienteId, cnpj, maquinaId, tipo);
         if (!iniciar.Sucesso)
         {
             AdicionarLog($"⛔ {cnpj} ({tipo}): {iniciar.Mensagem}");
@@ -1422,7 +1425,7 @@ public class FormProControl : UserControl
             {
                 try { await Task.Delay(TimeSpan.FromMinutes(2), ctsHeartbeat.Token); } catch (TaskCanceledException) { break; }
                 if (!ctsHeartbeat.IsCancellationRequested)
-                    await _api.SinalVidaAsync(processamentoId, _maquinaId!.Value);
+                    await _api.SinalVidaAsync(processamentoId, maquinaId);
             }
         }, ctsHeartbeat.Token);
 
@@ -1601,7 +1604,7 @@ public class FormProControl : UserControl
                 // Envia o resumo de cada nota completa para a grade do site. Eventos não entram.
                 if (resumosNotas.Count > 0)
                 {
-                    var enviado = await _api.EnviarResumoNotasAsync(_clienteId!.Value, cnpj, resumosNotas);
+                    var enviado = await _api.EnviarResumoNotasAsync(clienteId, cnpj, resumosNotas);
                     if (!enviado.Sucesso)
                         AdicionarLog($"  ⚠️ Não foi possível enviar o resumo de {resumosNotas.Count} nota(s) pra grade do site: {enviado.Erro}. O XML já foi salvo normalmente — só a grade que fica sem essas linhas até a próxima tentativa.");
                     else
@@ -1731,7 +1734,7 @@ public class FormProControl : UserControl
 
                 if (resumosNotas.Count > 0)
                 {
-                    var enviado = await _api.EnviarResumoNotasAsync(_clienteId!.Value, cnpj, resumosNotas);
+                    var enviado = await _api.EnviarResumoNotasAsync(clienteId, cnpj, resumosNotas);
                     if (!enviado.Sucesso)
                         AdicionarLog($"  ⚠️ Não foi possível enviar o resumo de {resumosNotas.Count} CT-e(s) pra grade do site: {enviado.Erro}. O XML já foi salvo normalmente — só a grade que fica sem essas linhas até a próxima tentativa.");
                     else
@@ -1814,7 +1817,7 @@ public class FormProControl : UserControl
                 // Envia os resumos para a grade do site, como em NF-e e CT-e.
                 if (resumosNotas.Count > 0)
                 {
-                    var enviado = await _api.EnviarResumoNotasAsync(_clienteId!.Value, cnpj, resumosNotas);
+                    var enviado = await _api.EnviarResumoNotasAsync(clienteId, cnpj, resumosNotas);
                     if (!enviado.Sucesso)
                         AdicionarLog($"  ⚠️ Não foi possível enviar o resumo de {resumosNotas.Count} nota(s) pra grade do site: {enviado.Erro}. O XML já foi salvo normalmente — só a grade que fica sem essas linhas até a próxima tentativa.");
                     else
@@ -1847,14 +1850,14 @@ public class FormProControl : UserControl
 
             // Reports the same counts that were logged, together with the error message when an
             // exception occurred.
-            await _api.FinalizarProcessamentoAsync(processamentoId, _maquinaId!.Value, sucesso, erro, salvos, erros);
+            await _api.FinalizarProcessamentoAsync(processamentoId, maquinaId, sucesso, erro, salvos, erros);
 
             // Runs for every processing the server authorized, whether it succeeded or threw, so
             // the per-type waiting period always starts and any NSU advance is stored. A null
             // novoNsu leaves the stored NSU as it was. The returned time is treated as UTC, like
             // ProximaConsultaPermitida in TextoStatusTipo, and is converted to local time only for
             // display.
-            var liberado = await _api.RegistrarConsultaAsync(_clienteId!.Value, cnpj, tipo, novoNsu, _config.IntervaloDesejadoMinutos);
+            var liberado = await _api.RegistrarConsultaAsync(clienteId, cnpj, tipo, novoNsu, _config.IntervaloDesejadoMinutos);
             AdicionarLog(liberado.HasValue
                 ? $"🔒 {cnpj} ({tipo}): próxima consulta liberada às {liberado.Value.ToLocalTime():HH:mm} ({liberado.Value.ToLocalTime():dd/MM})."
                 : $"🔒 {cnpj} ({tipo}): processamento liberado.");

@@ -311,7 +311,8 @@ $s.Save()
                 if (resourceName != null)
                 {
                     using Stream? stream = assembly.GetManifestResourceStream(resourceName);
-                    if (stream != null) return Image.FromStream(stream);
+                    // An image read from a stream needs the stream while it lives, so a copy is returned.
+                    if (stream != null) { using Image imagem = Image.FromStream(stream); return new Bitmap(imagem); }
                 }
                 Bitmap bmp = new Bitmap(100, 100);
                 using (Graphics g = Graphics.FromImage(bmp))

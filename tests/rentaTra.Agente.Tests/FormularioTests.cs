@@ -130,7 +130,7 @@ public class FormularioTests
     }
 
     [Fact]
-    public void ModoPro_RecusaSenhaErrada_EntraComEmpresasECertificado_GuardaCredenciais_ESai()
+    public async Task ModoPro_RecusaSenhaErrada_EntraComEmpresasECertificado_GuardaCredenciais_ESai()
     {
         var pro = Campo<FormProControl>(_janela, "controlePro");
         var email = Campo<TextBox>(pro, "_txtEmail");
@@ -156,9 +156,14 @@ public class FormularioTests
         Assert.True(salva.ManterConectado);
         Assert.Equal("Teste@123", salva.RecuperarSenha());
 
+        var empresa = NaTela(() => Campo<List<ApiClient.CnpjInfo>>(pro, "_cnpjs").First(e => e.Cnpj == Suporte.CnpjTeste));
         var sair = typeof(FormProControl).GetMethod("SairDaConta", BindingFlags.NonPublic | BindingFlags.Instance)!;
         NaTela(() => sair.Invoke(pro, null));
         Esperar(() => NaTela(() => !principal.Visible));
         Assert.Null(ConfiguracaoAgente.CarregarOuPadrao().RecuperarSenha());
+
+        // Uma rodada que segue depois do Sair termina sem erro.
+        var processar = typeof(FormProControl).GetMethod("ProcessarComSemaforoAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await NaTela(() => (Task)processar.Invoke(pro, new object[] { empresa, true })!);
     }
 }

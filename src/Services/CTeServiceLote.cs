@@ -149,7 +149,9 @@ public class CTeServiceLote
                 });
             }
 
-            if (resposta.Docs.Count == 0) break;
+            // With no documents, an ultNSU past the one asked for is still kept, so the next run
+            // starts from it.
+            if (resposta.Docs.Count == 0) { resultado.UltimoNsuAlcancado = Math.Max(nsuAtual, resposta.UltNsu ?? nsuAtual); break; }
 
             if (!resposta.UltNsu.HasValue) break;
             // Stops if ultNSU did not move forward, so the same NSU is never queried twice in a

@@ -83,7 +83,7 @@ public static class DanfseService
         return apenasDigitos.Length switch
         {
             11 => $"{apenasDigitos[..3]}.{apenasDigitos.Substring(3, 3)}.{apenasDigitos.Substring(6, 3)}-{apenasDigitos.Substring(9, 2)}",
-            14 => Convert.ToUInt64(apenasDigitos) == 0
+            14 => apenasDigitos.All(c => c == '0')
                 ? apenasDigitos
                 : $"{apenasDigitos[..2]}.{apenasDigitos.Substring(2, 3)}.{apenasDigitos.Substring(5, 3)}/{apenasDigitos.Substring(8, 4)}-{apenasDigitos.Substring(12, 2)}",
             _ => apenasDigitos

@@ -218,14 +218,15 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
                 var cStat  = (string?)null;
                 var xMotivo = (string?)null;
 
-                // Stops at the first cStat equal to 135, 573 or 128. If none matches, the last
-                // pair read is kept. xMotivo is paired with cStat by position.
+                // Stops at the first cStat equal to 135 or 573. The batch's 128 comes first, so the
+                // event's own cStat after it decides; a reply with only the 128 keeps it. If none
+                // matches, the last pair read is kept. xMotivo is paired with cStat by position.
                 for (int i = 0; i < cStatNodes.Count; i++)
                 {
                     cStat = cStatNodes[i]?.InnerText;
                     xMotivo = (i < xMotivoNodes.Count) ? xMotivoNodes[i]?.InnerText : null;
-                    if (cStat == "135" || cStat == "573" || cStat == "128")
-                        break; // 135=sucesso, 128=lote processado (verificar item)
+                    if (cStat == "135" || cStat == "573")
+                        break; // 135=sucesso, 573=duplicidade (já registrado)
                 }
 
                 // With no cStat nodes at all, the result is a failure whose Erro is " - ".

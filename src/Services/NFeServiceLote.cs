@@ -156,16 +156,22 @@ public class NFeServiceLote
             }
 
             // Sem documentos, sem ultNSU novo ou maxNSU alcançado = fim da fila.
+            // With no documents, an ultNSU past the one asked for is still kept, so the next run
+            // starts from it.
             if (consulta.Docs.Count == 0)
+            {
+                resultado.UltimoNsuAlcancado = Math.Max(nsuAtual, consulta.UltNsu ?? nsuAtual);
                 break;
+            }
 
             if (!consulta.UltNsu.HasValue) break;
             // Stop when the returned ultNSU does not move past the NSU just asked for. Asking
             // again from the same point would repeat the same page forever.
             if (consulta.UltNsu.Value <= nsuAtual) break;
             nsuAtual = consulta.UltNsu.Value;
-            // This is set only after a page has been fully stored and ultNSU has advanced. After
-            // any error break it still holds the last good point, so a new run can resume there.
+            // This is set only after a page has been fully stored and ultNSU has advanced, or above
+            // when no documents came. After any error break it still holds the last good point, so
+            // a new run can resume there.
             resultado.UltimoNsuAlcancado = nsuAtual;
 
             if (consulta.MaxNsu.HasValue && nsuAtual >= consulta.MaxNsu.Value)

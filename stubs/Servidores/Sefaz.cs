@@ -72,7 +72,9 @@ public static class Sefaz
         if (distNsu != null)
         {
             long.TryParse(distNsu.Element(ns + "ultNSU")?.Value, out long ult);
-            lote = todos.Where(d => d.Nsu > ult).Take(MaxDocsPorLote).ToList();
+            // Só os documentos recebidos (data do arquivo) nos últimos 90 dias; os mais antigos guardam o NSU.
+            lote = todos.Where(d => d.Nsu > ult && File.GetLastWriteTime(d.Caminho) > DateTime.Now.AddDays(-90))
+                .Take(MaxDocsPorLote).ToList();
         }
         else
         {
@@ -159,14 +161,18 @@ public static class Sefaz
             lock (Trava)
             {
                 bool repetido = File.Exists(arquivo);
-                infRet.Add(new XElement(ns + "cStat", repetido ? "573" : "135"),
-                    new XElement(ns + "xMotivo", repetido ? "Rejeicao: Duplicidade de evento" : "Evento registrado e vinculado a NF-e"),
+                // A manifestação vale até 180 dias depois do mês de emissão (AAMM da chave).
+                bool foraDoPrazo = chave.Length == 44 && DateTime.TryParseExact("20" + chave.Substring(2, 4), "yyyyMM", null,
+                    System.Globalization.DateTimeStyles.None, out var emissao) && emissao < DateTime.Today.AddDays(-180);
+                infRet.Add(new XElement(ns + "cStat", foraDoPrazo ? "596" : repetido ? "573" : "135"),
+                    new XElement(ns + "xMotivo", foraDoPrazo ? "Rejeicao: Evento apresentado apos o prazo permitido para o evento"
+                        : repetido ? "Rejeicao: Duplicidade de evento" : "Evento registrado e vinculado a NF-e"),
                     new XElement(ns + "chNFe", chave),
                     new XElement(ns + "tpEvento", tpEvento),
                     new XElement(ns + "xEvento", inf.Descendants(ns + "descEvento").FirstOrDefault()?.Value),
                     new XElement(ns + "nSeqEvento", nSeq),
                     new XElement(ns + "dhRegEvento", Documentos.Agora()));
-                if (!repetido)
+                if (!repetido && !foraDoPrazo)
                 {
                     infRet.Add(new XElement(ns + "nProt", "891" + DateTime.Now.ToString("yyMMddHHmmssfff")[..12]));
                     File.WriteAllText(arquivo, "<procEventoNFe xmlns=\"" + NsNFe + "\" versao=\"1.00\">" +

@@ -81,8 +81,11 @@ public class PdfTests
     public void Danfse_DeNFSeNacionalInteira_GeraPdf()
     {
         var pdf = DanfseService.GerarPdf(NFSe);
+        // Prestador com CNPJ alfanumérico.
+        var alfanumerico = DanfseService.GerarPdf(NFSe.Replace("<prest><CNPJ>12345678000195", "<prest><CNPJ>12ABC345000101"));
 
         Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(alfanumerico, 0, 4));
     }
 
     [Theory]

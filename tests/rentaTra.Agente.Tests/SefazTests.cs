@@ -60,6 +60,10 @@ public class SefazTests
         Assert.Empty(r3.Documentos);
         Assert.Equal(52, r3.UltimoNsuAlcancado);
 
+        // Um documento recebido há mais de 90 dias não vem, mas a 137 traz o NSU dele, que fica guardado.
+        File.SetLastWriteTime(Suporte.PorDocumento("nfe", cnpj, "0053", ResNFe(Suporte.Chave(Suporte.Cnpj(91)))), DateTime.Now.AddDays(-100));
+        Assert.Equal(53, (await servico.ConsultarPorNsuAsync(Cert, cnpj, "35", 52)).UltimoNsuAlcancado);
+
         // Outro cStat vira uma entrada de erro e não avança o NSU.
         var r4 = await servico.ConsultarPorNsuAsync(Cert, "11222333000100", "35", 7);
         var erro = Assert.Single(r4.Documentos);
@@ -96,6 +100,10 @@ public class SefazTests
         var fim = await new CTeServiceLote().ConsultarPorNsuAsync(Cert, cnpj, "35", 3);
         Assert.Equal("137", fim.UltimoCStat);
         Assert.Empty(fim.Documentos);
+
+        // Recebido há mais de 90 dias: não vem, e a 137 leva o NSU adiante.
+        File.SetLastWriteTime(Suporte.PorDocumento("cte", cnpj, "4", CteProc(Suporte.Chave(outro, "57"), outro)), DateTime.Now.AddDays(-100));
+        Assert.Equal(4, (await new CTeServiceLote().ConsultarPorNsuAsync(Cert, cnpj, "35", 3)).UltimoNsuAlcancado);
     }
 
     [Fact]
@@ -142,13 +150,18 @@ public class SefazTests
         string chave = Suporte.Chave(Suporte.Cnpj(94));
         var servico = new NFeManifestacaoService();
 
-        // O evento só é aceito com a assinatura conferida; a SEFAZ responde o lote (128) com cada evento dentro.
+        // O evento só é aceito com a assinatura conferida; a SEFAZ responde o lote (128) com cada evento
+        // dentro, e vale o cStat do evento.
         var ciencia = await servico.RegistrarCienciaAsync(Cert, chave, Suporte.CnpjTeste);
         Assert.True(ciencia.Sucesso, ciencia.Erro);
-        Assert.Equal("128", ciencia.CStat);
+        Assert.Equal("135", ciencia.CStat);
         Assert.True((await servico.RegistrarConfirmacaoAsync(Cert, chave, Suporte.CnpjTeste)).Sucesso);
         // A repetição é recusada pela SEFAZ (573), o que o serviço trata como já feito.
         Assert.True((await servico.RegistrarCienciaAsync(Cert, chave, Suporte.CnpjTeste)).Sucesso);
+        // Nota de 2024: lote processado (128), evento recusado por prazo (596).
+        var foraDoPrazo = await servico.RegistrarCienciaAsync(Cert, chave.Substring(0, 2) + "2401" + chave.Substring(6), Suporte.CnpjTeste);
+        Assert.False(foraDoPrazo.Sucesso);
+        Assert.Equal("596", foraDoPrazo.CStat);
 
         var curta = await servico.RegistrarCienciaAsync(Cert, chave.Substring(1), Suporte.CnpjTeste);
         Assert.Equal("Chave de acesso inválida (43 dígitos).", curta.Erro);

@@ -199,7 +199,7 @@ namespace rentaTra.Agente
             {
                 Text = "Este modo é usado pelo site para baixar 1 XML por chave de acesso, sem login.\nPara baixar em lote por CNPJ, use a aba \"Modo Pro\".",
                 ForeColor = UiTheme.TextoFraco,
-                Font = new Font("Segoe UI", 9f),
+                Font = UiTheme.FontePequena,
                 AutoSize = false,
                 Width = cardW - 60,
                 Height = 60,
@@ -318,7 +318,7 @@ $s.Save()
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
                     g.Clear(Color.Transparent);
-                    g.FillEllipse(new SolidBrush(Color.FromArgb(140, 198, 63)), 10, 10, 80, 80);
+                    g.FillEllipse(new SolidBrush(UiTheme.Verde), 10, 10, 80, 80);
                 }
                 return bmp;
             }

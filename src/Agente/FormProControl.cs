@@ -79,7 +79,7 @@ public class FormProControl : UserControl
     private ComboBox _cmbIntervalo = null!;
     private ListView _lstEmpresas = null!;
     private Label _lblStatusMonitor = null!;
-    private TextBox _lstLog = null!;
+    private TextBox _txtLog = null!;
     private DateTimePicker _dtFiltroDe = null!;
     private DateTimePicker _dtFiltroAte = null!;
     private Button _btnFiltroBuscar = null!;
@@ -243,7 +243,7 @@ public class FormProControl : UserControl
         };
         lblEsqueci.LinkClicked += (_, _) => AbrirUrl(UrlEsqueciSenha);
 
-        _btnEntrar = UiTheme.Botao("Entrar", UiTheme.Verde, Color.FromArgb(14, 17, 23), 360, 46);
+        _btnEntrar = UiTheme.Botao("Entrar", UiTheme.Verde, UiTheme.Fundo, 360, 46);
         _btnEntrar.Location = new Point(50, 385);
         _btnEntrar.Cursor = Cursors.Hand;
         _btnEntrar.Click += async (_, _) => await FazerLoginAsync();
@@ -394,7 +394,7 @@ public class FormProControl : UserControl
 
         _painelPrincipal.Controls.Add(ConstruirFiltroLog(), 0, 7);
 
-        _lstLog = new TextBox
+        _txtLog = new TextBox
         {
             Dock = DockStyle.Fill,
             BackColor = UiTheme.Escurecer(UiTheme.Fundo, 0.01f),
@@ -407,11 +407,11 @@ public class FormProControl : UserControl
             ScrollBars = ScrollBars.Both,
             Margin = new Padding(0, 2, 0, 0)
         };
-        _painelPrincipal.Controls.Add(_lstLog, 0, 8);
+        _painelPrincipal.Controls.Add(_txtLog, 0, 8);
 
         Controls.Add(_painelPrincipal);
         LogArquivoService.LimparAntigos(400);
-        // Needs the date pickers and _lstLog to exist already, so it must stay after both are
+        // Needs the date pickers and _txtLog to exist already, so it must stay after both are
         // built.
         AplicarFiltroLog(DateTime.Today, DateTime.Today, atualizarBotoes: true);
     }
@@ -515,11 +515,11 @@ public class FormProControl : UserControl
         // Extends the end to the last second of that day. Example: ate 10/03 00:00 becomes 10/03
         // 23:59:59, so a one-day range covers the whole day.
         var linhas = LogArquivoService.Ler(de, ate.AddDays(1).AddSeconds(-1));
-        _lstLog.Text = (linhas.Count == 0
+        _txtLog.Text = (linhas.Count == 0
             ? "(sem atividade registrada nesse intervalo)"
             : string.Join("\r\n", linhas.Select(l => $"[{l.Quando:dd/MM HH:mm:ss}] {l.Texto}"))) + "\r\n";
-        _lstLog.SelectionStart = _lstLog.Text.Length;
-        _lstLog.ScrollToCaret();
+        _txtLog.SelectionStart = _txtLog.Text.Length;
+        _txtLog.ScrollToCaret();
     }
 
     private Control ConstruirCabecalho()
@@ -683,7 +683,7 @@ public class FormProControl : UserControl
             Padding = new Padding(0, 6, 0, 6)
         };
 
-        _btnInserirEmpresa = UiTheme.Botao("Inserir empresa", UiTheme.Verde, Color.FromArgb(14, 17, 23), 150, 36);
+        _btnInserirEmpresa = UiTheme.Botao("Inserir empresa", UiTheme.Verde, UiTheme.Fundo, 150, 36);
         _btnInserirEmpresa.Margin = new Padding(0, 0, 10, 0);
         _btnInserirEmpresa.Cursor = Cursors.Hand;
         _btnInserirEmpresa.Click += async (_, _) => await AbrirInserirEmpresaAsync();
@@ -995,9 +995,9 @@ public class FormProControl : UserControl
     {
         // Invoke is synchronous, so a processing thread waits here until the UI thread has written
         // the line.
-        if (_lstLog.InvokeRequired)
+        if (_txtLog.InvokeRequired)
         {
-            _lstLog.Invoke(() => AdicionarLog(linha));
+            _txtLog.Invoke(() => AdicionarLog(linha));
             return;
         }
         var agora = DateTime.Now;
@@ -1009,9 +1009,9 @@ public class FormProControl : UserControl
         // intervalo passado, fica só no arquivo.
         if (_filtroLogDe <= DateTime.Today && DateTime.Today <= _filtroLogAte)
         {
-            _lstLog.AppendText($"[{agora:HH:mm:ss}] {linha}\r\n");
-            _lstLog.SelectionStart = _lstLog.Text.Length;
-            _lstLog.ScrollToCaret();
+            _txtLog.AppendText($"[{agora:HH:mm:ss}] {linha}\r\n");
+            _txtLog.SelectionStart = _txtLog.Text.Length;
+            _txtLog.ScrollToCaret();
         }
     }
 
@@ -1399,7 +1399,7 @@ public class FormProControl : UserControl
         // The ids are read once: a sign-out during the run clears the fields, and this run still
         // finalizes with them. After a sign-out, a type not yet started does not start.
         if (_clienteId is not int clienteId || _maquinaId is not int maquinaId) return;
-        var progresso = new Progress<(string tipoDocumento, int quantidade)>();
+        var progresso = new Progress<(string mensagem, int percentual)>();
 
         AdicionarLog($"🔐 {cnpj} ({tipo}): solicitando autorização de processamento...");
         // The server has to authorize each company and type before anything is queried. On refusal
@@ -1439,12 +1439,12 @@ public class FormProControl : UserControl
         {
             if (tipo == "NFE")
             {
-                const string ambiente = "35";
+                const string uf = "35";
                 // Resumes from the NSU the server stored for NF-e. A company never queried has
                 // null and starts at 0, and the 90-day action always forces 0.
                 long ultimoNsu = forcarDesdeZero ? 0 : (empresa.UltimoNsuNFe ?? 0);
 
-                var resultado = await _nfeService.ConsultarPorNsuAsync(cert, cnpj, ambiente, ultimoNsu, 50, progresso);
+                var resultado = await _nfeService.ConsultarPorNsuAsync(cert, cnpj, uf, ultimoNsu, 50, progresso);
                 AdicionarLog($"  📋 {cnpj} SEFAZ: cStat={resultado.UltimoCStat} - {resultado.UltimoXMotivo}");
 
                 var resumosParaManifestar = new List<string>();
@@ -1619,13 +1619,13 @@ public class FormProControl : UserControl
                 // NSU back, because they are counted in erros but are not fetched again. If an
                 // exception is thrown mid-loop, this line is never reached, so the next run starts
                 // again from the stored NSU and refetches documents already saved.
-                novoNsu = resultado.UltimoNsuAlcancado > ultimoNsu ? resultado.UltimoNsuAlcancado : (long?)null;
+                novoNsu = resultado.UltimoNsuAlcancado > ultimoNsu ? resultado.UltimoNsuAlcancado : null;
             }
             else if (tipo == "CTE")
             {
-                const string ambienteCte = "35";
+                const string uf = "35";
                 long ultimoNsu = forcarDesdeZero ? 0 : (empresa.UltimoNsuCTe ?? 0);
-                var resultado = await _cteService.ConsultarPorNsuAsync(cert, cnpj, ambienteCte, ultimoNsu, 50, progresso);
+                var resultado = await _cteService.ConsultarPorNsuAsync(cert, cnpj, uf, ultimoNsu, 50, progresso);
                 AdicionarLog($"  📋 {cnpj} SEFAZ (CT-e): cStat={resultado.UltimoCStat} - {resultado.UltimoXMotivo}");
 
                 var resumosNotas = new List<ApiClient.ResumoNotaEnvio>();
@@ -1742,7 +1742,7 @@ public class FormProControl : UserControl
                 }
 
                 sucesso = erros == 0;
-                novoNsu = resultado.UltimoNsuAlcancado > ultimoNsu ? resultado.UltimoNsuAlcancado : (long?)null;
+                novoNsu = resultado.UltimoNsuAlcancado > ultimoNsu ? resultado.UltimoNsuAlcancado : null;
             }
             else
             {
@@ -1825,7 +1825,7 @@ public class FormProControl : UserControl
                 }
 
                 sucesso = erros == 0;
-                novoNsu = resultado.UltimoNsuAlcancado > ultimoNsu ? resultado.UltimoNsuAlcancado : (long?)null;
+                novoNsu = resultado.UltimoNsuAlcancado > ultimoNsu ? resultado.UltimoNsuAlcancado : null;
             }
 
             // The summary line is written only when the type ran to the end without an exception.

@@ -171,9 +171,9 @@ public static class DanfseService
         var gCBS = FilhoDireto(totCIBS, "gCBS");
 
         var modelo = new Modelo();
-        var cLocEmi = Filho(infNFSe, "xLocEmi");
+        var xLocEmi = Filho(infNFSe, "xLocEmi");
         var ufEmit = Filho(FilhoDireto(emit, "enderNac"), "UF");
-        modelo.MunicipioEmit = !string.IsNullOrWhiteSpace(cLocEmi) ? cLocEmi + (string.IsNullOrWhiteSpace(ufEmit) ? "" : $" / {ufEmit}") : "-";
+        modelo.MunicipioEmit = !string.IsNullOrWhiteSpace(xLocEmi) ? xLocEmi + (string.IsNullOrWhiteSpace(ufEmit) ? "" : $" / {ufEmit}") : "-";
         modelo.AmbienteGerador = Filho(infNFSe, "ambGer") ?? "-";
         var tpAmb = Filho(infNFSe, "tpAmb") ?? Filho(infDPS, "tpAmb");
         // Only tpAmb "2" counts as the test environment. It switches on the red "no legal

@@ -215,8 +215,8 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
                 var cStatNodes  = docResult.GetElementsByTagName("cStat");
                 var xMotivoNodes = docResult.GetElementsByTagName("xMotivo");
 
-                var cStat  = (string?)null;
-                var xMotivo = (string?)null;
+                string? cStat = null;
+                string? xMotivo = null;
 
                 // Stops at the first cStat equal to 135 or 573. The batch's 128 comes first, so the
                 // event's own cStat after it decides; a reply with only the 128 keeps it. If none

@@ -228,10 +228,10 @@ namespace rentaTra.Services
                 }
                 using var ms  = new MemoryStream(Convert.FromBase64String(nodes[0].InnerText));
                 using var gz  = new GZipStream(ms, CompressionMode.Decompress);
-                using var out_ = new MemoryStream();
-                gz.CopyTo(out_);
+                using var saida = new MemoryStream();
+                gz.CopyTo(saida);
                 // On success Status is "", not null.
-                return (Encoding.UTF8.GetString(out_.ToArray()), "");
+                return (Encoding.UTF8.GetString(saida.ToArray()), "");
             }
             catch (Exception ex) { return (null, "Erro interno: " + ex.Message); }
         }
